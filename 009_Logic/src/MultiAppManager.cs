@@ -1,0 +1,42 @@
+using System;
+using System.Windows.Forms;
+using System.IO;
+
+namespace Logic
+{
+    public class MultiAppManager
+    {
+        public bool ReadOnly { get { return readOnly; } }
+        public string Path { get { return path; } }
+
+        bool readOnly;
+        string path;
+
+        /// <summary>
+        /// A read-only instance gets its own fresh folder under the user data path so it doesn't
+        /// share files with others; otherwise the shared folder is used.
+        /// </summary>
+        public MultiAppManager(bool _readOnly)
+        {
+            readOnly = _readOnly;
+            path = Application.UserAppDataPath + "\\";
+            if (readOnly)
+            {
+                string guid = Guid.NewGuid().ToString();
+                path += guid + "\\";
+                Directory.CreateDirectory(path);
+            }
+        }
+
+        /// <summary>
+        /// The folder is removed only at finalization, whose timing the garbage collector decides.
+        /// </summary>
+        ~MultiAppManager()
+        {
+            if (readOnly)
+            {
+                Directory.Delete(path, true);
+            }
+        }
+    }
+}
