@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
-using Glass;
+using AcquisitionEngine;
 using System.IO;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Windows;

@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Session;
-using IAnalyzer;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
@@ -22,7 +20,7 @@ namespace Logic
             this.analyzerNumber = _analyzerNumber;
             this.signalColors = _signalColors;
 
-            analyzers = new List<IAnalyzer.IAnalyzer>();
+            analyzers = new List<IAnalyzer>();
 
             // grab all the analyzers
             string dir = System.Windows.Forms.Application.StartupPath;
@@ -38,11 +36,11 @@ namespace Logic
                     Type[] types = lDll.GetTypes();
                     foreach( Type type in types )
                     {
-                        Type iAnalyzer = type.GetInterface( typeof( IAnalyzer.IAnalyzer ).ToString() );
+                        Type iAnalyzer = type.GetInterface( typeof( IAnalyzer ).ToString() );
 
                         if( iAnalyzer != null )
                         {
-                            IAnalyzer.IAnalyzer a = (IAnalyzer.IAnalyzer)Activator.CreateInstance( type );
+                            IAnalyzer a = (IAnalyzer)Activator.CreateInstance( type );
                             a.Setup( fileSavePath, analyzerNumber, signalColors );
                             analyzers.Add( a );
                         }
@@ -86,7 +84,7 @@ namespace Logic
             if( analyzerIndex == 0 )
                 return wiresInUse;
 
-            IAnalyzer.IAnalyzer a = analyzers[analyzerIndex - 1];
+            IAnalyzer a = analyzers[analyzerIndex - 1];
             int[] wire = a.GetSignalIndexesInUse();
             foreach( int i in wire )
                 wiresInUse.Add( i );
@@ -99,7 +97,7 @@ namespace Logic
         /// and the newly clicked item is unchecked again. Clicking the active analyzer again still
         /// counts as a change, since its settings were edited.
         /// </summary>
-        public bool Click( int newAnalyzerIndex, object sender, Window owner, Session.Session session, int[] signalsInUse, bool simulationMode )
+        public bool Click( int newAnalyzerIndex, object sender, Window owner, Session session, int[] signalsInUse, bool simulationMode )
         {
             bool changed = false;
 
@@ -124,7 +122,7 @@ namespace Logic
 
                 if( newAnalyzerIndex != 0 )
                 {
-                    IAnalyzer.IAnalyzer a = analyzers[newAnalyzerIndex - 1];
+                    IAnalyzer a = analyzers[newAnalyzerIndex - 1];
 
                     if( session.logicSettings.promptToChangeAnalyzerNames )
                     {
@@ -209,7 +207,7 @@ namespace Logic
             }
         }
 
-        public IAnalyzer.IAnalyzer ActiveAnalyzer
+        public IAnalyzer ActiveAnalyzer
         {
             get
             {
@@ -236,7 +234,7 @@ namespace Logic
             analyzers[analyzerIndex - 1].RenderBottom( dcs, graphParamaters );
         }
 
-        private List<IAnalyzer.IAnalyzer> analyzers;
+        private List<IAnalyzer> analyzers;
         private int analyzerIndex; // 0 is off
         private int analyzerNumber;
         private string fileSavePath;

@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
-using Session;
 using System.Windows;
 using System.Windows.Controls;
-using IAnalyzer;
 using System.Windows.Media;
 using LogicInterfaceNamespace;
 
@@ -52,7 +50,7 @@ namespace Logic
         /// the analyzer index: 0 is "Off" and n is the nth loaded analyzer. The other slots' wires
         /// are passed along so the editor can see what is already taken.
         /// </summary>
-        public bool Click( MenuItem optionsMenu, object sender, Window owner, Session.Session session, bool simulationMode )
+        public bool Click( MenuItem optionsMenu, object sender, Window owner, Session session, bool simulationMode )
         {
             // determine which menu was called
             int analyzer = -1;
@@ -81,7 +79,7 @@ namespace Logic
         /// Stores one name per slot, in slot order, with "Off" for an empty slot. SetupFromSettings
         /// reads them back by position.
         /// </summary>
-        public void SaveSettings( Session.Session session )
+        public void SaveSettings( Session session )
         {
             session.logicSettings.analyzerNames = new List<string>();
             for( int i = 0; i < numberOfAnalyzers; i++ )
@@ -94,7 +92,7 @@ namespace Logic
         /// A list of the wrong length, for example from a session saved with a different slot
         /// count, is thrown away and every slot is turned off. It is not partly matched.
         /// </summary>
-        public void SetupFromSettings( Session.Session session )
+        public void SetupFromSettings( Session session )
         {
             // make sure we have enough entries in analyzer settings
             if( session.logicSettings.analyzerNames.Count != numberOfAnalyzers )
@@ -128,7 +126,7 @@ namespace Logic
 
             for( int i=0; i<numberOfAnalyzers; i++ )
             {
-                IAnalyzer.IAnalyzer a = analyzers[i].ActiveAnalyzer;
+                IAnalyzer a = analyzers[i].ActiveAnalyzer;
                 if( a != null )
                 {
                     dataFilePaths.Add( a.SettingsFileInUse );
@@ -185,7 +183,7 @@ namespace Logic
                 int min = 0;
                 for( int i=0; i<numberOfAnalyzers; i++ )
                 {
-                    IAnalyzer.IAnalyzer a = analyzers[i].ActiveAnalyzer;
+                    IAnalyzer a = analyzers[i].ActiveAnalyzer;
                     if( a != null )
                     {
                         int minrate = a.GetMinimumSimulationRate();
@@ -203,7 +201,7 @@ namespace Logic
             List<GenerateSimulatedDataDelegate> callbacks = new List<GenerateSimulatedDataDelegate>();
             for( int i = 0; i < numberOfAnalyzers; i++ )
             {
-                IAnalyzer.IAnalyzer a = analyzers[i].ActiveAnalyzer;
+                IAnalyzer a = analyzers[i].ActiveAnalyzer;
                 if( a != null )
                 {
                     callbacks.Add( new GenerateSimulatedDataDelegate( a.GenerateSimulatedData ) );
@@ -217,7 +215,7 @@ namespace Logic
         {
             for( int i = 0; i < numberOfAnalyzers; i++ )
             {
-                IAnalyzer.IAnalyzer a = analyzers[i].ActiveAnalyzer;
+                IAnalyzer a = analyzers[i].ActiveAnalyzer;
                 if( a != null )
                 {
                     a.SetupForSimualtedData( sampleRate );
@@ -260,7 +258,7 @@ namespace Logic
         /// done. Call it again from the completion handler to chain the analyzers one after
         /// another. Each call first detaches the handlers from the analyzer started before it.
         /// </summary>
-        public bool RunAnalyzer( AcquisitionEngine.AcquisitionResults results)
+        public bool RunAnalyzer( global::AcquisitionEngine.AcquisitionResults results)
         {
             if( currentAnalyzerToRun > numberOfAnalyzers )
                 throw new Exception();
@@ -280,7 +278,7 @@ namespace Logic
                 return true;
 
             // find the next active analyzer
-            IAnalyzer.IAnalyzer a = analyzers[currentAnalyzerToRun].ActiveAnalyzer;
+            IAnalyzer a = analyzers[currentAnalyzerToRun].ActiveAnalyzer;
             // Skips slots that are off. Example: with only slot 2 active, the first call runs slot
             // 2 and the second call returns true.
             while( a == null )
@@ -304,7 +302,7 @@ namespace Logic
         /// <summary>
         /// Returns null for a slot that is off.
         /// </summary>
-        public IAnalyzer.IAnalyzer this[int index]
+        public IAnalyzer this[int index]
         {
             // c#'s equivilant of property functions
             get

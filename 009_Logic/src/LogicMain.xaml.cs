@@ -8,7 +8,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
 using System.IO.Pipes;
-using LogicAnalyzer;
+using AcquisitionEngine;
 using System.IO;
 using System.Globalization;
 using System.Diagnostics;

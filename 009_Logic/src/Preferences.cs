@@ -3,7 +3,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Ink;
 using System.Windows.Media.Animation;
-using Session;
 
 namespace Logic
 {
@@ -13,7 +12,7 @@ namespace Logic
         /// Controls are filled in from SourceInitialized, because glass needs the window handle to
         /// exist first.
         /// </summary>
-        public Preferences( Session.Session _session, Window owner)
+        public Preferences( Session _session, Window owner)
         {
             this.Owner = owner;
             this.session = _session;
@@ -96,7 +95,7 @@ namespace Logic
         }
 
         #region vars
-        private Session.Session session;
+        private Session session;
         #endregion
     }
 }

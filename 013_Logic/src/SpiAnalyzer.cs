@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Runtime.Serialization;
 using System.IO;
 using System.Windows;
+using AcquisitionEngine;
 using System.Windows.Media;
 using System.Threading;
 using System.Windows.Media.Animation;

@@ -5,7 +5,7 @@ using System.Runtime.Serialization;
 using System.Threading;
 using System.Windows;
 using System.Windows.Media;
-using LogicAnalyzerCommonTypes;
+using AcquisitionEngine;
 
 namespace Logic
 {

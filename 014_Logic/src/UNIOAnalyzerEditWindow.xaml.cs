@@ -5,8 +5,6 @@ using System.Windows.Navigation;
 
 using System.Diagnostics;
 
-using CustomMessageBox;
-using GlassHelper;
 using AcquisitionEngine;
 
 namespace Logic
@@ -211,7 +209,7 @@ namespace Logic
         {
             string str = "We're sorry, but there aren’t enough unused input signals left to assign to this analyzer.  Try turning off other analyzers to free up some signals.";
             
-            CustomMessageBox.CustomMessageBox msg = new CustomMessageBox.CustomMessageBox(str, useGlass);
+            CustomMessageBox msg = new CustomMessageBox(str, useGlass);
             msg.Owner = owner;
             msg.ShowDialog();
 
@@ -301,7 +299,7 @@ namespace Logic
         /// </summary>
         void InitGlass()
         {
-            bool glassAvailible = GlassHelper.GlassHelper.GlassAvailible();
+            bool glassAvailible = GlassHelper.GlassAvailible();
 
             if (glassAvailible == true)
             {
@@ -309,7 +307,7 @@ namespace Logic
                 {
                     this.bg.Visibility = Visibility.Collapsed;
 
-                    GlassHelper.GlassHelper.EnableGlass(this);
+                    GlassHelper.EnableGlass(this);
                 }
                 else
                 {
@@ -324,13 +322,13 @@ namespace Logic
             {
                 this.bg.Visibility = Visibility.Collapsed;
 
-                GlassHelper.GlassHelper.EnableGlass(this);
+                GlassHelper.EnableGlass(this);
             }
             else
             {
                 this.bg.Visibility = Visibility.Visible;
 
-                GlassHelper.GlassHelper.DisableGlass(this);
+                GlassHelper.DisableGlass(this);
             }
         }
     }
