@@ -5,7 +5,7 @@ namespace Logic
 {
     /// <summary>
     /// The samples of one capture, one byte per sample with bit n for channel n, held as runs of
-    /// equal bytes. Reads in order cost no search, since the run last read is remembered.
+    /// equal bytes. Reads in order cost no search, since each thread's last run is remembered.
     /// </summary>
     [Serializable]
     public class CompressedDataSource
@@ -14,24 +14,30 @@ namespace Logic
         private int[] runStarts;
         private byte[] runValues;
         private int length;
-        [NonSerialized]
-        private int lastRun;
+        // the run each thread read last, and in which source: threads reading in order at
+        // different places keep their own
+        [ThreadStatic]
+        private static CompressedDataSource lastSource;
+        [ThreadStatic]
+        private static int lastRun;
 
         public CompressedDataSource(IEnumerable<byte[]> blocks)
         {
             List<int> starts = new List<int>();
             List<byte> values = new List<byte>();
+            int last = -1;
             foreach (byte[] block in blocks)
             {
-                foreach (byte sample in block)
+                for (int i = 0; i < block.Length; i++)
                 {
-                    if (values.Count == 0 || values[values.Count - 1] != sample)
+                    if (block[i] != last)
                     {
-                        starts.Add(length);
-                        values.Add(sample);
+                        last = block[i];
+                        starts.Add(length + i);
+                        values.Add(block[i]);
                     }
-                    length++;
                 }
+                length += block.Length;
             }
             runStarts = starts.ToArray();
             runValues = values.ToArray();
@@ -49,9 +55,8 @@ namespace Logic
                 if (index < 0 || index >= length)
                     throw new IndexOutOfRangeException();
 
-                // read once: several threads may read the same source at the same time
-                int run = lastRun;
-                if (run >= runStarts.Length || index < runStarts[run])
+                int run = lastSource == this ? lastRun : 0;
+                if (index < runStarts[run])
                     run = 0;
                 if (run + 1 < runStarts.Length && index >= runStarts[run + 1])
                 {
@@ -63,6 +68,7 @@ namespace Logic
                             run = ~run - 1;
                     }
                 }
+                lastSource = this;
                 lastRun = run;
                 return runValues[run];
             }

@@ -43,6 +43,8 @@ namespace Logic
         Octal,
         Decimal,
         Hexadecimal,
-        ASCII
+        ASCII,
+        Signed,
+        Unsigned
     }
 }

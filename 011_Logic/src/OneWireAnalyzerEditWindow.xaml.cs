@@ -86,8 +86,8 @@ namespace Logic
         {
             switch( this.displayBaseComboBox.SelectedIndex )
             {
-            case 0: this.settings.displayBase = DisplayBase.Binary; break;
-            case 1: this.settings.displayBase = DisplayBase.Hex; break;
+            case 0: this.settings.displayBase = DisplayBase.Octal; break;
+            case 1: this.settings.displayBase = DisplayBase.Hexadecimal; break;
             case 2: this.settings.displayBase = DisplayBase.Signed; break;
             case 3: this.settings.displayBase = DisplayBase.Unsigned; break;
             // A SelectedIndex of -1 (nothing selected) lands here and throws.
@@ -100,8 +100,8 @@ namespace Logic
             // An unlisted DisplayBase leaves the current selection unchanged.
             switch( settings.displayBase )
             {
-                case DisplayBase.Binary: this.displayBaseComboBox.SelectedIndex = 0; break;
-                case DisplayBase.Hex: this.displayBaseComboBox.SelectedIndex = 1; break;
+                case DisplayBase.Octal: this.displayBaseComboBox.SelectedIndex = 0; break;
+                case DisplayBase.Hexadecimal: this.displayBaseComboBox.SelectedIndex = 1; break;
                 case DisplayBase.Signed: this.displayBaseComboBox.SelectedIndex = 2; break;
                 case DisplayBase.Unsigned: this.displayBaseComboBox.SelectedIndex = 3; break;
             }

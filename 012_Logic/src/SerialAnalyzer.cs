@@ -12,8 +12,8 @@ namespace Logic
 {
     /// <summary>
     /// Decodes one asynchronous serial channel from 8-bit samples and can also drive that channel
-    /// with simulated frames. Throughout this file Binary.zero stands for the channel bit being set
-    /// and Binary.one for it being clear, before any inversion. The decoder, the simulator and the
+    /// with simulated frames. Throughout this file Binary.High stands for the channel bit being set
+    /// and Binary.Low for it being clear, before any inversion. The decoder, the simulator and the
     /// parity code all rely on that mapping.
     /// </summary>
     public class SerialAnalyzer : IAnalyzer
@@ -78,7 +78,7 @@ namespace Logic
         //SIMULATED DATA
         int samplesPerSForSimulation = 8000000;
         int serialMask;
-        Binary serial = Binary.one;
+        Binary serial = Binary.Low;
         int[] serialData;
         int serialDataIndex = 0;
         Double intraByteWait = 1;
@@ -281,7 +281,7 @@ namespace Logic
                         serialData[i] = i;
                     break;
 
-                case DisplayBase.Hex:
+                case DisplayBase.Hexadecimal:
                     serialData = new int[256];
                     for (int i = 0; i < 256; i++)
                         serialData[i] = i;
@@ -301,8 +301,8 @@ namespace Logic
         }
         private Binary Toggle(Binary bit)
         {
-            if (bit == Binary.zero) return Binary.one;
-            return Binary.zero;
+            if (bit == Binary.High) return Binary.Low;
+            return Binary.High;
         }
         private bool IsOdd(int num)
         {
@@ -421,15 +421,15 @@ namespace Logic
             }//switch state
 
             int result = 0;
-            // Binary.zero sets the channel bit. Inversion swaps that.
+            // Binary.High sets the channel bit. Inversion swaps that.
             if (!settings.inverted)
             {
-                if (serial == Binary.zero)
+                if (serial == Binary.High)
                     result |= serialMask;
             }
             else
             {
-                if (serial == Binary.one)
+                if (serial == Binary.Low)
                     result |= serialMask;
             }
             return (Byte)result;
@@ -438,7 +438,7 @@ namespace Logic
 
         /// <summary>
         /// Returns the line level for one data bit of the current value. A set data bit gives
-        /// Binary.zero, that is, the channel bit set.
+        /// Binary.High, that is, the channel bit set.
         /// </summary>
         private Binary GetBitState(int bitNumber)
         {
@@ -447,12 +447,12 @@ namespace Logic
 
             switch (settings.shiftOrder)
             {
-                case ShiftOrder.LSB_First: //LSB first
+                case ShiftOrder.LsbFirst: //LSB first
                     {
                         dataMask = 1 << bitNumber;
                         break;
                     }
-                case ShiftOrder.MSB_First: //MSB
+                case ShiftOrder.MsbFirst: //MSB
                     {
                         // Shift binds looser than subtraction, so this is 1 << (bitsPerTransfer -
                         // 1 - bitNumber). With 8 bits, bit 0 gives 0x80.
@@ -462,14 +462,14 @@ namespace Logic
             }//switch bit direction
 
             if ((currentData & dataMask) != 0)
-                return Binary.zero;
-            return Binary.one;
+                return Binary.High;
+            return Binary.Low;
         }
 
         /// <summary>
-        /// Returns the parity level for the low bitsPerTransfer bits of data. It gives Binary.one
+        /// Returns the parity level for the low bitsPerTransfer bits of data. It gives Binary.Low
         /// (channel bit clear) when the count of set bits already matches the chosen parity. With 8
-        /// bits, even parity and 0x07, three bits are set, so it gives Binary.zero and the set
+        /// bits, even parity and 0x07, three bits are set, so it gives Binary.High and the set
         /// parity bit makes four.
         /// </summary>
         private Binary GetParityBit(int data)
@@ -490,8 +490,8 @@ namespace Logic
                 pVal = Parity.Odd;
 
             if (settings.parity == pVal)
-                return Binary.one;
-            return Binary.zero;
+                return Binary.Low;
+            return Binary.High;
         }
 
         /// <summary>
@@ -543,13 +543,13 @@ namespace Logic
         }
 
         /// <summary>
-        /// Expects dat already corrected for inversion. With idleState zero, the line idles with
+        /// Expects dat already corrected for inversion. With idleState High, the line idles with
         /// the channel bit set.
         /// </summary>
         private bool IsSerialInIdleState(int dat)
         {
             int mask = 1 << settings.serial;
-            if (settings.idleState == Binary.zero)
+            if (settings.idleState == Binary.High)
             {
                 if ((dat & mask) != 0)
                     return true;
@@ -714,12 +714,12 @@ namespace Logic
                                 {
                                     switch (settings.shiftOrder)
                                     {
-                                        case ShiftOrder.LSB_First: //LSB first
+                                        case ShiftOrder.LsbFirst: //LSB first
                                             {
                                                 valueToReport |= 1 << bitsModded;
                                                 break;
                                             }
-                                        case ShiftOrder.MSB_First: //MSB
+                                        case ShiftOrder.MsbFirst: //MSB
                                             {
                                                 valueToReport |= 1 << (settings.bitsPerTransfer - 1 - bitsModded);
                                                 break;
@@ -760,9 +760,9 @@ namespace Logic
                             if (currentBitDuration >= targetBitDuration)
                             {
                                 timeParity = index;
-                                measuredParityBit = Binary.one;
+                                measuredParityBit = Binary.Low;
                                 if ((dat & mask) != 0)
-                                    measuredParityBit = Binary.zero;
+                                    measuredParityBit = Binary.High;
 
                                 // A parity mismatch only flags the frame; the frame is still
                                 // reported.
@@ -962,7 +962,7 @@ namespace Logic
                 case DisplayBase.Decimal:
                     textToUse = value.ToString();
                     break;
-                case DisplayBase.Hex:
+                case DisplayBase.Hexadecimal:
                     textToUse = "0x" + String.Format("{0:x2}", value).ToUpper();
                     break;
                 case DisplayBase.ASCII:

@@ -214,10 +214,10 @@ namespace Logic
             switch( shiftOrderComboBox.SelectedIndex )
             {
             case 0:
-                settings.shiftOrder = ShiftOrder.LsbNoneInverted;
+                settings.shiftOrder = ShiftOrder.LsbFirst;
                 break;
             case 1:
-                settings.shiftOrder = ShiftOrder.MsbNoneInverted;
+                settings.shiftOrder = ShiftOrder.MsbFirst;
                 break;
             }
 
@@ -234,16 +234,16 @@ namespace Logic
             switch( displayBaseComboBox.SelectedIndex )
             {
             case 0:
-                settings.displayBase = DisplayBase.Binary;
+                settings.displayBase = DisplayBase.Octal;
                 break;
             case 1:
-                settings.displayBase = DisplayBase.Hexidecimal;
+                settings.displayBase = DisplayBase.Hexadecimal;
                 break;
             case 2:
                 settings.displayBase = DisplayBase.Decimal;
                 break;
             case 3:
-                settings.displayBase = DisplayBase.Ascii;
+                settings.displayBase = DisplayBase.ASCII;
                 break;
             default:
                 throw new Exception();
@@ -321,10 +321,10 @@ namespace Logic
 
                 switch( settings.shiftOrder )
                 {
-                case ShiftOrder.LsbNoneInverted:
+                case ShiftOrder.LsbFirst:
                     shiftOrderComboBox.SelectedIndex = 0;
                     break;
-                case ShiftOrder.MsbNoneInverted:
+                case ShiftOrder.MsbFirst:
                     shiftOrderComboBox.SelectedIndex = 1;
                     break;
 
@@ -342,16 +342,16 @@ namespace Logic
 
                 switch( settings.displayBase )
                 {
-                case DisplayBase.Binary:
+                case DisplayBase.Octal:
                     displayBaseComboBox.SelectedIndex = 0;
                     break;
-                case DisplayBase.Hexidecimal:
+                case DisplayBase.Hexadecimal:
                     displayBaseComboBox.SelectedIndex = 1;
                     break;
                 case DisplayBase.Decimal:
                     displayBaseComboBox.SelectedIndex = 2;
                     break;
-                case DisplayBase.Ascii:
+                case DisplayBase.ASCII:
                     displayBaseComboBox.SelectedIndex = 3;
                     break;
                 }
@@ -388,7 +388,7 @@ namespace Logic
             // Builds the frame preview from settings, not from the controls. For example, 8 bits
             // sent LSB first with even parity shows "0 ... 7 P", and MSB first without parity
             // shows "7 ... 0".
-            if( settings.shiftOrder == ShiftOrder.MsbNoneInverted )
+            if( settings.shiftOrder == ShiftOrder.MsbFirst )
             {
                 firstBit.Text = ( settings.bitsPerTransfer - 1 ).ToString();
 

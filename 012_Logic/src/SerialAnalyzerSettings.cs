@@ -47,7 +47,6 @@ namespace Logic
             parity = (Parity)info.GetValue("parity", typeof(Parity));
             stopBits = (Double)info.GetValue("stopBits", typeof(Double));
             idleState = (Binary)info.GetValue("idleState", typeof(Binary));
-            idleState = 0;
             displayBase = (DisplayBase)info.GetValue("displayBase", typeof(DisplayBase));
             // GetValue throws when a key is absent, so data saved without useAutobaud or inverted
             // still loads with false. The keys read above have no such fallback, and a missing one

@@ -1042,7 +1042,7 @@ namespace Logic
 				case DisplayBase.Hexadecimal:
 					val = "0x" + String.Format("{0:x2}", value);
 					break;
-				case DisplayBase.Ascii:
+				case DisplayBase.ASCII:
 					// Values 32 to 127 print as a quoted character, all others as bracketed hex.
 					if ((value < 128) && (value > 31))
 					{

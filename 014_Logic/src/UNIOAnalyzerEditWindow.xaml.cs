@@ -120,7 +120,7 @@ namespace Logic
                     break;
 
                 case 2:
-                    settings.displayBase = DisplayBase.Binary;
+                    settings.displayBase = DisplayBase.Octal;
                     break;
 
                 case 3:
@@ -149,7 +149,7 @@ namespace Logic
                     displayBaseComboBox.SelectedIndex = 1;
                     break;
 
-                case DisplayBase.Binary:
+                case DisplayBase.Octal:
                     displayBaseComboBox.SelectedIndex = 2;
                     break;
 

@@ -5,7 +5,7 @@ namespace Logic
 {
     // Settings class that is serialized. If you need GUI to edit settings, you also need once
     // instance of settings class per one GUI settings window instance.
-    [Serializable]
+    [Serializable, KnownType(typeof(DisplayBase))]
     public class UNIOAnalyzerSettings : ISerializable
     {
         public int scio;
@@ -15,7 +15,7 @@ namespace Logic
         {
             // Defaults when nothing is loaded: channel 0, hex display.
             this.scio = 0;
-            this.displayBase = DisplayBase.Hex;
+            this.displayBase = DisplayBase.Hexadecimal;
         }
 
         // Deserialize

@@ -265,7 +265,7 @@ namespace WinUSBInterfaceNamespace
             Marshal.FreeHGlobal(devBroadcastDeviceInterfaceBuffer);
 
             // A zero handle means registration failed.
-            if (deviceNotificationHandle.ToInt32() == IntPtr.Zero.ToInt32())
+            if (deviceNotificationHandle == IntPtr.Zero)
                 return false;
             return true;
 
