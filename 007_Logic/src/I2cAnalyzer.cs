@@ -706,7 +706,7 @@ namespace Logic
             case DisplayBase.Hexadecimal:
                 str = "0x" + string.Format("{0:x2}", value).ToUpper();
                 break;
-            case DisplayBase.Ascii:
+            case DisplayBase.ASCII:
                 str = value.ToString();
                 break;
             }
@@ -729,7 +729,7 @@ namespace Logic
                 // "0x0A".
                 str = "0x" + string.Format("{0:x2}", value).ToUpper();
                 break;
-            case DisplayBase.Ascii:
+            case DisplayBase.ASCII:
                 // Values 32 to 127 are shown as a quoted character. Anything else is shown as
                 // bracketed lowercase hex, for example 10 gives "[0x0a]".
                 if ((value < 128) && (value > 31))
@@ -1132,6 +1132,7 @@ namespace Logic
         private void AnalyzerThread()
         {
             frameList = new List<I2cFrame>();
+            firstChug = true;
             DecodeI2c();
 
             if (OnAnalyzerComplete != null)
@@ -1163,16 +1164,16 @@ namespace Logic
             // A Start or Stop is recognised only when SCL is high and unchanged while SDA moves.
             // If SCL and SDA change in the same sample, this is not a Start or Stop; a rising SCL
             // is then read as a data bit.
-            if ((sclEdge == Edge.Stays) && (scl == Binary.High) && (sdaEdge == Edge.Falling))
+            if ((sclEdge == Edge.None) && (scl == Binary.High) && (sdaEdge == Edge.Negedge))
             {
                 return ChugResults.Start;
             }
-            if ((sclEdge == Edge.Stays) && (scl == Binary.High) && (sdaEdge == Edge.Rising))
+            if ((sclEdge == Edge.None) && (scl == Binary.High) && (sdaEdge == Edge.Posedge))
             {
                 return ChugResults.Stop;
             }
             // Data bits are taken on the SCL rising edge, using the SDA level of that same sample.
-            if (sclEdge == Edge.Rising)
+            if (sclEdge == Edge.Posedge)
             {
                 if (sda == Binary.High)
                     return ChugResults.DataHigh;
@@ -1188,10 +1189,10 @@ namespace Logic
         private Edge GetEdge(Binary newValue, Binary oldValue)
         {
             if (newValue == oldValue)
-                return Edge.Stays;
+                return Edge.None;
             if (newValue == Binary.High)
-                return Edge.Rising;
-            return Edge.Falling;
+                return Edge.Posedge;
+            return Edge.Negedge;
         }
 
         // - I2C protocol info from Wiki -

@@ -94,16 +94,16 @@ namespace Logic
             switch (index)
             {
                 case 0:
-                    this.settings.displayBase = DisplayBase.Binary;
+                    this.settings.displayBase = DisplayBase.Octal;
                     break;
                 case 1:
                     this.settings.displayBase = DisplayBase.Decimal;
                     break;
                 case 2:
-                    this.settings.displayBase = DisplayBase.Ascii;
+                    this.settings.displayBase = DisplayBase.ASCII;
                     break;
                 case 3:
-                    this.settings.displayBase = DisplayBase.Hexidecimal;
+                    this.settings.displayBase = DisplayBase.Hexadecimal;
                     break;
                 default:
                     throw new Exception();
@@ -135,7 +135,7 @@ namespace Logic
             //address base
             switch (this.settings.displayBase)
             {
-                case DisplayBase.Binary:
+                case DisplayBase.Octal:
                     this.displayBaseComboBox.SelectedIndex = 0;
                     break;
 
@@ -143,11 +143,11 @@ namespace Logic
                     this.displayBaseComboBox.SelectedIndex = 1;
                     break;
 
-                case DisplayBase.Ascii:
+                case DisplayBase.ASCII:
                     this.displayBaseComboBox.SelectedIndex = 2;
                     break;
 
-                case DisplayBase.Hexidecimal:
+                case DisplayBase.Hexadecimal:
                     this.displayBaseComboBox.SelectedIndex = 3;
                     break;
             }

@@ -29,7 +29,7 @@ namespace Logic
 			// Pin numbers are bit positions. The generator shifts 1 by them to build its masks.
 			sda = 0; //"SDA Pin"
 			scl = 1; // SCL Pin"
-			displayBase = DisplayBase.Hexidecimal;
+			displayBase = DisplayBase.Hexadecimal;
 			// The new analyzer interface allows us to specify how the write/read and acknlowage bits
 			// are displayed in the analyzer position on screen.  Some analyzers (like those for
 			// serial lines) have a display mode, some don't.

@@ -104,11 +104,11 @@ namespace Logic
 		/// we'll send.  SDA is clocked into a physical device by the 
 		/// high-low-high twiddle of SCL.
 		/// </summary>
-		Binary sda = Binary.high;
+		Binary sda = Binary.High;
 		/// <summary>
 		/// Reset overwrites both lines with low.
 		/// </summary>
-		Binary scl = Binary.high;
+		Binary scl = Binary.High;
 
 		/// <summary>
 		/// I2c state machine; what do we do next when asked to generate a value?
@@ -223,15 +223,15 @@ namespace Logic
 			state = I2cState.Idle;
 			elapsedTimeS = 0;
 			bitNumber = 0;
-			sda = Binary.low;
-			scl = Binary.low;
+			sda = Binary.Low;
+			scl = Binary.Low;
 
 			// Work out the data we want to send based on what the Analyzer wants to see
 			switch (settings.displayBase)
 			{
 				// Payload length follows the base: 64, 100 or 256 counting values, or one value
 				// per character for ASCII. A base not listed here leaves i2cData as it was.
-				case DisplayBase.Binary:
+				case DisplayBase.Octal:
 					i2cData = new int[64];  // 64 values
 					for (int i = 0; i < 64; i++)
 						i2cData[i] = i;
@@ -241,7 +241,7 @@ namespace Logic
 					for (int i = 0; i < 100; i++)
 						i2cData[i] = i;
 					break;
-				case DisplayBase.Hexidecimal:
+				case DisplayBase.Hexadecimal:
 					i2cData = new int[256];
 					for (int i = 0; i < 256; i++)
 						i2cData[i] = i;
@@ -315,14 +315,14 @@ namespace Logic
 			
 			// SCL stays low for the whole phase. SDA is low for the first bit time and high for
 			// the second.
-			scl = Binary.low;
+			scl = Binary.Low;
 
 			// Pull the SDA line low whilst SCL remains low, after the idle time
 			if (elapsedTimeS < bitTimeS)
-				sda = Binary.low;
+				sda = Binary.Low;
 			// then drive the SDA line high.
 			else if (elapsedTimeS < 2 * bitTimeS)
-				sda = Binary.high;
+				sda = Binary.High;
 			// this cycle is finished.
 			else
 			{
@@ -358,9 +358,9 @@ namespace Logic
 				// Read is driven low and Write high. The packing in GenerateI2c turns low into a
 				// set output bit.
 				if (direction == I2cDirection.Read)
-					value = Binary.low;
+					value = Binary.Low;
 				else
-					value = Binary.high;
+					value = Binary.High;
 
 				// now send the read/write bit
 				if (Bit(value))
@@ -372,9 +372,9 @@ namespace Logic
 				Binary value;
 				// work out if the send bit is a zero or one?
 				if (acknowlage == I2cAcknowledge.NoAck)
-					value = Binary.low;
+					value = Binary.Low;
 				else
-					value = Binary.high;
+					value = Binary.High;
 
 				if (Bit(value))
 				{
@@ -409,9 +409,9 @@ namespace Logic
 				Binary value;
 				// work out if the send bit is a zero or one?
 				if (acknowlage == I2cAcknowledge.NoAck)
-					value = Binary.low;
+					value = Binary.Low;
 				else
-					value = Binary.high;
+					value = Binary.High;
 
 				if (Bit(value))
 				{
@@ -437,24 +437,24 @@ namespace Logic
 
 			// wait a bit before starting the stop condition.
 			if (elapsedTimeS < bitTimeS / 10)
-				scl = Binary.high;
+				scl = Binary.High;
 			// have created the bit, so data can be set high.
 			else if (elapsedTimeS < bitTimeS / 2)
 			{
-				scl = Binary.high;
-				sda = Binary.high;
+				scl = Binary.High;
+				sda = Binary.High;
 			}
 			// now pull the clock low
 			else if (elapsedTimeS < bitTimeS)
 			{
-				scl = Binary.low;
-				sda = Binary.high;
+				scl = Binary.Low;
+				sda = Binary.High;
 			}
 			// pull sda low while the clock is low.
 			else if (elapsedTimeS < bitTimeS * 1.5)
 			{
-				scl = Binary.low;
-				sda = Binary.low;
+				scl = Binary.Low;
+				sda = Binary.Low;
 			}
 			else
 			{
@@ -480,17 +480,17 @@ namespace Logic
 			// takes val while SCL stays high until half a bit, and SCL is low for the rest. With a
 			// 2.5 µs bit, the changes fall at 0.25 µs and 1.25 µs.
 			if (elapsedTimeS < bitTimeS / 10)
-				scl = Binary.high;
+				scl = Binary.High;
 			// have created the bit, so data can be set.
 			else if (elapsedTimeS < bitTimeS / 2)
 			{
-				scl = Binary.high;
+				scl = Binary.High;
 				sda = val;
 			}
 			// now pull the clock low
 			else if (elapsedTimeS < bitTimeS)
 			{
-				scl = Binary.low;
+				scl = Binary.Low;
 				sda = val;
 			}
 			// low twiddling of the clock - this bit is done.
@@ -522,9 +522,9 @@ namespace Logic
 			
 			// if the value & bit we're on is set, drive the line low (which sets the output bit), else high
 			if ((value & (0x01 << index)) != 0)
-				val = Binary.low;
+				val = Binary.Low;
 			else
-				val = Binary.high;
+				val = Binary.High;
 
 			return Bit(val);
 		}
@@ -600,10 +600,10 @@ namespace Logic
 
 			// A pin's bit is set when its line is low. With the default pins, both lines low gives
 			// 0x03 and both high gives 0x00.
-			if (sda == Binary.low)
+			if (sda == Binary.Low)
 				val |= sdaMask;
 
-			if (scl == Binary.low)
+			if (scl == Binary.Low)
 				val |= sclMask;
 
 			return ((byte)val);  // we're done.
@@ -615,10 +615,10 @@ namespace Logic
 		/// </summary>
 		Binary Toggle(Binary bit)
 		{
-			if (bit == Binary.low)
-				return Binary.high;
+			if (bit == Binary.Low)
+				return Binary.High;
 			else
-				return Binary.low;
+				return Binary.Low;
 		}
 
 		/// <summary>

@@ -221,10 +221,10 @@ namespace Logic
         // these states are the state of the entity that is generating the data.  they don't depend on the settings in the spi analyzer
         enum SpiState { Initial, Inactive, Active } // these are specific to the data generation entity and its state
         SpiState spiState = SpiState.Initial;
-        Binary mosi = Binary.One;
-        Binary miso = Binary.One; // THIS IS FOR SIMULATION DATA ONLY //
-        Binary clk = Binary.One;
-        Binary ss = Binary.One;
+        Binary mosi = Binary.High;
+        Binary miso = Binary.High; // THIS IS FOR SIMULATION DATA ONLY //
+        Binary clk = Binary.High;
+        Binary ss = Binary.High;
         int bitNumber = 0; // which bit are we currently on, from [0 to bitsPerTransfer-1]
         int clockTransitionCount = 0; // how many transitions has the clock made during this transfer so far
 
@@ -255,10 +255,10 @@ namespace Logic
 
         Binary Toggle(Binary bit)
         {
-            if (bit == Binary.Zero)
-                return Binary.One;
+            if (bit == Binary.Low)
+                return Binary.High;
             else
-                return Binary.Zero;
+                return Binary.Low;
         }
 
         bool IsOdd(int num)
@@ -297,7 +297,7 @@ namespace Logic
             // ASCII. GetBitState reads only the low bitsPerTransfer bits of each value.
             switch (settings.displayBase)
             {
-                case DisplayBase.Binary:
+                case DisplayBase.Octal:
                     {
                         spiData = new int[64];
                         for (int i = 0; i < 64; i++)
@@ -318,7 +318,7 @@ namespace Logic
                             spiData[i] = i;
                         break;
                     }
-                case DisplayBase.Ascii:
+                case DisplayBase.ASCII:
                     {
                         string str = "In virtute sunt multi ascensus. ";
                         int len = str.Length;
@@ -342,8 +342,8 @@ namespace Logic
             {
                 case SpiState.Initial: // setup the system expected wait period and transition to the wait period
                     {
-                        mosi = Binary.One;
-                        miso = Binary.One;
+                        mosi = Binary.High;
+                        miso = Binary.High;
                         ss = Toggle(settings.enableActiveState); // this will be toggled when the system goes into the active state.
                         clk = settings.clockBaseValue;
                         spiWait = 0;
@@ -389,21 +389,21 @@ namespace Logic
                                 if (bitNumber == settings.bitsPerTransfer)
                                 {
                                     // End of word: the clock returns to idle and the next datum is
-                                    // chosen. The break skips the toggle below, so the gap before
-                                    // the next word is one half period.
+                                    // chosen. Each word goes back through Inactive, which places
+                                    // the first bit before a leading sample edge.
                                     spiWait = 0;
                                     bitNumber = 0;
                                     clockTransitionCount = 0;
                                     clk = settings.clockBaseValue;
                                     spiDataIndex++;
                                     currentByte++;
+                                    spiState = SpiState.Inactive;
                                     if (currentByte == bytesPerEnable)
                                     {
                                         currentByte = 0;
-                                        spiState = SpiState.Inactive;
                                         ss = Toggle(settings.enableActiveState);
-                                        mosi = Binary.One;
-                                        miso = Binary.One;
+                                        mosi = Binary.High;
+                                        miso = Binary.High;
                                     }
                                     break;
                                 }
@@ -425,16 +425,16 @@ namespace Logic
             }
 
             // Pack the four line levels into one sample, setting a channel's bit when its level is
-            // Zero. With enable at 8, ssMask is bit 8, which the cast to byte drops, so clearing
+            // Low. With enable at 8, ssMask is bit 8, which the cast to byte drops, so clearing
             // it from mask changed nothing either.
             int dat = 0;
-            if (mosi == Binary.Zero)
+            if (mosi == Binary.Low)
                 dat |= mosiMask;
-            if (miso == Binary.Zero)
+            if (miso == Binary.Low)
                 dat |= misoMask;
-            if (clk == Binary.Zero)
+            if (clk == Binary.Low)
                 dat |= clkMask;
-            if (ss == Binary.Zero)
+            if (ss == Binary.Low)
                 dat |= ssMask;
 
             return (byte)dat;
@@ -449,13 +449,13 @@ namespace Logic
             else
                 mask = 0x1 << (settings.bitsPerTransfer - 1 - bitNumber);
 
-            // Levels are stored inverted in the sample byte: Binary.Zero sets a channel's bit and
-            // One clears it, as the packing in GenerateSpiByte shows. A 1 data bit therefore maps
-            // to Zero, which sets the sample bit, and DecodeSpi reads a set bit back as 1.
+            // Levels are stored inverted in the sample byte: Binary.Low sets a channel's bit and
+            // High clears it, as the packing in GenerateSpiByte shows. A 1 data bit therefore maps
+            // to Low, which sets the sample bit, and DecodeSpi reads a set bit back as 1.
             if ((currentDatum & mask) != 0)
-                return Binary.Zero;
+                return Binary.Low;
             else
-                return Binary.One;
+                return Binary.High;
         }
         #endregion Simulation Data Source
 
@@ -607,10 +607,10 @@ namespace Logic
 
             switch (settings.displayBase)
             {
-                case DisplayBase.Binary: val = "o" + ConvertToOctal(value); break;
+                case DisplayBase.Octal: val = "o" + ConvertToOctal(value); break;
                 case DisplayBase.Decimal: val = value.ToString(); break;
                 case DisplayBase.Hexadecimal: val = "0x" + String.Format("{0:x2}", value).ToUpper(); break;
-                case DisplayBase.Ascii:
+                case DisplayBase.ASCII:
                     {
                         // Codes 32 to 127 are shown as a quoted character, others as bracketed
                         // hex; 10 gives [0x0A].
@@ -815,7 +815,7 @@ namespace Logic
 
 
                     // draw the arrows only
-                    if (settings.clockBaseValue == Binary.Zero)
+                    if (settings.clockBaseValue == Binary.Low)
                     {
                         if (settings.clockSampleEdge == EdgeSide.Leading)
                             arrowDirection = ArrowDirection.Down;
@@ -1066,9 +1066,9 @@ namespace Logic
         bool IsEnableActive(int dat)
         {
             int enableMask = 1 << settings.enable;
-            // An active level of Binary.One means the channel bit is clear, following the same
+            // An active level of Binary.High means the channel bit is clear, following the same
             // inverted packing the simulator uses.
-            if (settings.enableActiveState == Binary.One)
+            if (settings.enableActiveState == Binary.High)
             {
                 if ((dat & enableMask) == 0) // inverted
                     return true;
@@ -1107,10 +1107,10 @@ namespace Logic
             if (settings.enable == 8)
             {
                 // With no enable line there is no assertion to read the idle clock level from, so
-                // it comes from clockBaseValue in the inverted packing (Zero sets the bit), and
+                // it comes from clockBaseValue in the inverted packing (Low sets the bit), and
                 // transitions count across the whole capture.
                 spiState = SpiState.Active;
-                if (settings.clockBaseValue == Binary.Zero)
+                if (settings.clockBaseValue == Binary.Low)
                     previousClock = clockMask;
                 else
                     previousClock = 0;
@@ -1160,7 +1160,7 @@ namespace Logic
 
                     case SpiState.Active: // in the active transfer state, waiting for clock edges to happen
                         {
-                            if (IsEnableActive(currentDatum) == false)
+                            if (settings.enable != 8 && IsEnableActive(currentDatum) == false)
                                 spiState = SpiState.Inactive;
                             else
                             {

@@ -198,7 +198,7 @@ namespace Logic
             switch( this.displayBaseComboBox.SelectedIndex )
             {
             case 0:
-                this.settings.displayBase = DisplayBase.Binary;
+                this.settings.displayBase = DisplayBase.Octal;
                 break;
             case 1:
                 this.settings.displayBase = DisplayBase.Hexadecimal;
@@ -207,7 +207,7 @@ namespace Logic
                 this.settings.displayBase = DisplayBase.Decimal;
                 break;
             case 3:
-                this.settings.displayBase = DisplayBase.Ascii;
+                this.settings.displayBase = DisplayBase.ASCII;
                 break;
             default:
                 throw new Exception();
@@ -245,7 +245,7 @@ namespace Logic
             // A display base not listed here leaves the combo's current selection unchanged.
             switch( this.settings.displayBase )
             {
-            case DisplayBase.Binary:
+            case DisplayBase.Octal:
                 this.displayBaseComboBox.SelectedIndex = 0;
                 break;
             case DisplayBase.Hexadecimal:
@@ -254,7 +254,7 @@ namespace Logic
             case DisplayBase.Decimal:
                 this.displayBaseComboBox.SelectedIndex = 2;
                 break;
-            case DisplayBase.Ascii:
+            case DisplayBase.ASCII:
                 this.displayBaseComboBox.SelectedIndex = 3;
                 break;
             }

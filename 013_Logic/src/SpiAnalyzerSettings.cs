@@ -3,7 +3,7 @@ using System.Runtime.Serialization;
 
 namespace Logic
 {
-	[Serializable]//required for settings serialization
+	[Serializable, KnownType(typeof(DisplayBase)), KnownType(typeof(Binary)), KnownType(typeof(ShiftOrder)), KnownType(typeof(EdgeSide))]//required for settings serialization
 	public class SpiAnalyzerSettings : ISerializable
 	{
 		//these are the member that will be visible in the options panel of the analyzer
@@ -30,19 +30,19 @@ namespace Logic
 			miso = 1;
 			clock = 2;
 			enable = 3;
-			displayBase = DisplayBase.Hex;
+			displayBase = DisplayBase.Hexadecimal;
 
 			//great for a chip-select, or clock-ready pin
-			enableActiveState = Binary.ActiveHigh;
+			enableActiveState = Binary.Low;
 			//this is usally correct
 			shiftOrder = ShiftOrder.MsbFirst;
 			//this is also correct most of the time
 			//8 bit transfers
 			bitsPerTransfer = 8;
 			//Normally 0 (mode 0,1).  1 when in mode 2,3.
-			clockBaseValue = Binary.ActiveLow;
+			clockBaseValue = Binary.High;
 			//Normally we sample off the rising edge of the clock for mode 0,2, normally falling for 1,3
-			clockSampleEdge = EdgeSide.RisingEdge;
+			clockSampleEdge = EdgeSide.Leading;
 		}
 
 		#region ISerializable Members
