@@ -322,7 +322,7 @@ namespace Logic
                     buttonProvider.Invoke();
                 }
             }
-            else
+            else if (graphUserControl.AcqResults != null)
                 SetGraphVaild();
             analyzerManager.UpdateMenu(optionsMenuItem);
             analyzerManager.SaveSettings(session);

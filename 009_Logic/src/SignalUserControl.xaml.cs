@@ -70,30 +70,30 @@ namespace Logic
             switch (box.SelectedIndex)
             {
                 case 0:
-                    return BitState.ONE;
+                    return BitState.High;
                 case 1:
-                    return BitState.DONT_CARE;
+                    return BitState.DontCare;
                 case 2:
-                    return BitState.ZERO;
+                    return BitState.Low;
                 default:
                     throw new Exception();
             }
         }
 
         /// <summary>
-        /// A state other than ONE, DONT_CARE or ZERO leaves the selection unchanged.
+        /// A state other than High, DontCare or Low leaves the selection unchanged.
         /// </summary>
         void SetComboFromBitState(ref ComboBox box, BitState state)
         {
             switch (state)
             {
-                case BitState.ONE:
+                case BitState.High:
                     box.SelectedIndex = 0;
                     break;
-                case BitState.DONT_CARE:
+                case BitState.DontCare:
                     box.SelectedIndex = 1;
                     break;
-                case BitState.ZERO:
+                case BitState.Low:
                     box.SelectedIndex = 2;
                     break;
             }
