@@ -29,7 +29,7 @@ namespace Logic
             string[] fileNames = Directory.GetFiles( dir, "*Analyzer.DLL" );
             foreach( string f in fileNames )
             {
-                Assembly lDll = Assembly.LoadFile( f );
+                Assembly lDll = Assembly.LoadFrom( f );
                 if( lDll != null )
                 {
                     // search any assemblies for IAnalyzer implementations
