@@ -1210,10 +1210,10 @@ namespace Logic
             }
         }
         /// <summary>
-        /// Snaps to the nearest signal edge on any channel within 10 px of the cursor. Otherwise it
-        /// returns the raw cursor X with snap false. A missing edge gets a 10000 s gap, which is
-        /// far beyond 10 px at any practical zoom, so it never wins. On a tie the earlier edge is
-        /// chosen.
+        /// Snaps to the nearest signal edge on any channel within 10 px of the cursor. Otherwise, or
+        /// when that edge lies off-screen, it returns the raw cursor X with snap false. A missing
+        /// edge gets a 10000 s gap, which is far beyond 10 px at any practical zoom, so it never
+        /// wins. On a tie the earlier edge is chosen.
         /// </summary>
         double GetSnapToX(Point mousePosition, out bool snap, out int bitNumber)
         {
@@ -1245,18 +1245,24 @@ namespace Logic
 
             if (prevPxDiff > minSnapDistancePx && nextPxDiff > minSnapDistancePx)
                 return mousePosition.X; 
-            snap = true;
+            double x;
             if (prevPxDiff <= nextPxDiff)
             {
                 bitNumber = prevBitNumber;
-                // The snapped X can be NaN when that edge lies just off-screen.
-                return GetPixelFromTime(prevTime);
+                x = GetPixelFromTime(prevTime);
             }
             else
             {
                 bitNumber = nextBitNumber;
-                return GetPixelFromTime(nextTime);
+                x = GetPixelFromTime(nextTime);
             }
+            if (double.IsNaN(x))
+            {
+                bitNumber = 0;
+                return mousePosition.X;
+            }
+            snap = true;
+            return x;
         }
         /// <summary>
         /// Commits the marker under the click and leaves placement mode. Listeners are told only
