@@ -93,6 +93,26 @@ namespace LogicTests
         }
 
         [Fact]
+        public void StartRightAfterACancelBeginsACleanCapture()
+        {
+            Logic.AcquisitionEngine engine = new Logic.AcquisitionEngine(MakeSession(1000, 5000, AllHighTrigger()));
+            ManualResetEvent dataFlowing = new ManualResetEvent(false), success = new ManualResetEvent(false);
+            engine.OnSuccess += () => success.Set();
+            GenerateSimulatedDataDelegate low = (ref byte b) => { b = 0; dataFlowing.Set(); };
+            engine.StartSimulation(new List<GenerateSimulatedDataDelegate> { low });
+            Assert.True(dataFlowing.WaitOne(5000));
+            engine.Stop();
+
+            // a cleared trigger would fire on a late zero of the first capture as well
+            engine.session = MakeSession(1000, 5000, new SimpleTrigger());
+            engine.StartSimulation(new List<GenerateSimulatedDataDelegate> { (ref byte b) => b = 0x5A });
+
+            Assert.True(success.WaitOne(5000));
+            Assert.Equal(5000, engine.results.TotalSamples);
+            Assert.All(Enumerable.Range(0, 5000), i => Assert.Equal(0x5A, engine.results.data[i]));
+        }
+
+        [Fact]
         public void CompressedDataReadsBackAfterSerializingFromSeveralThreadsAtOnce()
         {
             Random rand = new Random(1);

@@ -105,8 +105,13 @@ namespace Logic
             }
         }
 
+        /// <summary>
+        /// Waits, outside sync, for the interface's last capture thread to end, so a cancelled
+        /// capture can neither refuse the new one nor hand it a late buffer.
+        /// </summary>
         private void Prepare()
         {
+            logicInterface.WaitForCaptureThread();
             logicInterface.SampleRateHz = session.logicSettings.SampleRateHz;
             lock (sync)
             {

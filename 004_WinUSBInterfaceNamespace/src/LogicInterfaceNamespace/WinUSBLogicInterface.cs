@@ -303,6 +303,17 @@ namespace LogicInterfaceNamespace
             readThreadShouldTerminate = true;
         }
 
+        /// <summary>
+        /// Returns once the thread of the last capture has ended, so it must have been stopped.
+        /// </summary>
+        public void WaitForCaptureThread()
+        {
+            if (readThread != null)
+                readThread.Join();
+            if (simulationThread != null)
+                simulationThread.Join();
+        }
+
         private List<GenerateSimulatedDataDelegate> GenerateSimulatedData;
 
         /// <summary>
