@@ -27,6 +27,14 @@ namespace LogicTests
             Assert.Equal(new byte[] { 0xAA, 0xBB }, pairs[1].data);
         }
 
+        [Fact]
+        public void AnExtendedLinearAddressRaisesTheRecordsAfterIt()
+        {
+            var pairs = HexFileHelper.GetAddressDataPairListFromHexFile(new[] { ":020000040001F9", ":02000000AABB99" });
+
+            Assert.Equal(0x10000, pairs[0].address);
+        }
+
         [Theory]
         [InlineData("0300300002337A1E")]
         [InlineData(":0300300002337A1")]

@@ -19,6 +19,7 @@ namespace HexFileHelperNamespace
             int arrOffset; // starting address of data programmed by this line
             int arrRecordType; // type of this line
             byte[] recordDataArr; // data programmed by this line
+            int arrUpperAddress = 0; // upper 16 address bits from the last extended linear address record
 
             // for each hex file line, read it into an AddressDataPair object
             foreach (string hexFileLine in hexFileLines)
@@ -62,7 +63,7 @@ namespace HexFileHelperNamespace
                     // read or verified. A size byte larger than the bytes present makes this copy
                     // throw.
                     Array.Copy(hexFileLineByteArr, 4, recordDataArr, 0, arrRecordSize);
-                    addressDataPairs.Add(new AddressDataPair(arrOffset, recordDataArr));
+                    addressDataPairs.Add(new AddressDataPair(arrUpperAddress + arrOffset, recordDataArr));
                 }
                 else if (arrRecordType == 1)
                 {
@@ -71,8 +72,9 @@ namespace HexFileHelperNamespace
                 }
                 else if (arrRecordType == 4)
                 {
-                    // Extended linear address records are skipped, so every address stays within
-                    // the 16-bit offset range (0 to 65535) and any upper address bits are dropped.
+                    // Extended linear address record: its two data bytes are the upper 16 address
+                    // bits of the data records that follow.
+                    arrUpperAddress = (hexFileLineByteArr[4] * 256 + hexFileLineByteArr[5]) << 16;
                     continue;
                 }
                 else
