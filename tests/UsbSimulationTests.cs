@@ -54,6 +54,31 @@ namespace LogicTests
             Assert.Equal("Logic is not connected", e.Message);
         }
 
+        [Theory]
+        [InlineData(48000000, 512000)]
+        [InlineData(187500, 4096)]
+        public void SimulationStartsAtTheEdgeRatesTheSetterKeeps(int rate, int transferSize)
+        {
+            WinUSBLogicInterface usb = new WinUSBLogicInterface();
+            usb.SampleRateHz = rate;
+
+            usb.StartSimulation(new List<GenerateSimulatedDataDelegate>());
+            usb.Stop();
+            usb.WaitForCaptureThread();
+
+            Assert.Equal(rate, usb.SampleRateHz);
+            Assert.Equal(transferSize, usb.TransferSize);
+        }
+
+        [Fact]
+        public void ARateNeedingMoreThan255PausesFallsBackTo1MHz()
+        {
+            WinUSBLogicInterface usb = new WinUSBLogicInterface();
+            usb.SampleRateHz = 100000;
+
+            Assert.Equal(1000000, usb.SampleRateHz);
+        }
+
         static int Count(List<byte[]> buffers)
         {
             lock (buffers)

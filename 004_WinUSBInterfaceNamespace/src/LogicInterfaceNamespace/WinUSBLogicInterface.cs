@@ -54,9 +54,10 @@ namespace LogicInterfaceNamespace
 
 
         /// <summary>
-        /// Only exact divisors of 48 MHz are kept. For example, 12 MHz gives 3 pauses and reads
-        /// back as 12 MHz, while 7 MHz is not a divisor and falls back to 1 MHz. A value of zero
-        /// throws DivideByZeroException in the modulo.
+        /// Only exact divisors of 48 MHz that need at most 255 pauses are kept. For example, 12 MHz
+        /// gives 3 pauses and reads back as 12 MHz, while 7 MHz is not a divisor and 100 kHz needs
+        /// 479 pauses, so both fall back to 1 MHz. A value of zero throws DivideByZeroException in
+        /// the modulo.
         /// </summary>
         public int SampleRateHz
         {
@@ -64,7 +65,7 @@ namespace LogicInterfaceNamespace
             {
                 //since we have a 48MHz clock we can only asynchronously sample at 48/(1+gpifPauses) where gpifPauses is an integer
 
-                if ((48000000 % value == 0))
+                if ((48000000 % value == 0) && (48000000 / value) - 1 <= 255)
                 {
                     // Example: 24 MHz gives 48000000 / 24000000 - 1 = 1 pause.
                     gpifPauses = (byte)((48000000 / value) - 1);
@@ -272,11 +273,10 @@ namespace LogicInterfaceNamespace
             {
                 throw new Exception("Logic is already sampling");
             }
-            sampling = true;
-
             if (readThread != null)
                 if (readThread.IsAlive)
                     throw new Exception("thread is still alive");
+            sampling = true;
 
 
             readThread = new Thread(ReadThread);
@@ -329,11 +329,10 @@ namespace LogicInterfaceNamespace
             }
             GenerateSimulatedData = _GenerateSimulatedData;
 
-            sampling = true;
-
             if (simulationThread != null)
                 if (simulationThread.IsAlive)
                     throw new Exception("thread is still alive");
+            sampling = true;
             simulationThread = new Thread(SimulationThread);
             simulationThread.IsBackground = true;
             simulationThread.Priority = ThreadPriority.AboveNormal;
@@ -600,7 +599,7 @@ namespace LogicInterfaceNamespace
         /// <summary>
         /// Example: 24 MHz gives 24 × 5.21 = 125.04, truncated to 125 chunks or 512000 bytes, the
         /// largest allowed. 1 MHz gives 5 chunks or 20480 bytes. Below about 192 kHz the count is
-        /// 0, and 48 MHz gives 250; both throw.
+        /// 0 and 48 MHz gives 250; they are kept to 1 and 125 chunks.
         /// </summary>
         private int ComputeTransferSize(int sampleRate)
         {
@@ -608,8 +607,10 @@ namespace LogicInterfaceNamespace
             double chunksPerMHz = 5.2100840336134455;
             int chunks = (int)((sampleRate / 1e6) * chunksPerMHz);
 
-            if (chunks < 1 || chunks > 125) 
-                { throw new Exception(); }
+            if (chunks < 1) 
+                { chunks = 1; }
+            if (chunks > 125) 
+                { chunks = 125; }
             return 512 * 8 * chunks;
         }
 
