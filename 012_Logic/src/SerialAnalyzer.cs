@@ -136,7 +136,7 @@ namespace Logic
         /// </summary>
         private void Save()
         {
-            Stream stream = File.Open(settingsFilePath, FileMode.OpenOrCreate);
+            Stream stream = File.Open(settingsFilePath, FileMode.Create);
             BinaryFormatter bformatter = new BinaryFormatter();
             bformatter.Serialize(stream, settings);
             stream.Close();
@@ -408,7 +408,7 @@ namespace Logic
                 case SerialState.StopBit:
                     {
                         currentWait += timePerSample;
-                        if (currentWait >= stopBitTime)
+                        if (currentWait >= targetWait)
                         {
                             serialState = SerialState.Inactive;
                             currentWait = 0;
@@ -520,12 +520,12 @@ namespace Logic
         {
             if (!analyzerNumberSet) throw new Exception();
 
-            results = _results;
             if (analyzerThread != null)
             {
                 if (analyzerThread.IsAlive)
                     throw new Exception("thread is still alive");
             }
+            results = _results;
 
             analyzerThread = new Thread(new ThreadStart(AnalyzerThread));
             // As a background thread it does not keep the process alive at exit.
@@ -783,9 +783,12 @@ namespace Logic
                             {
                                 // The first check lands mid first stop bit. The frame closes
                                 // stopBits - 1 bit times later, so two stop bits close one bit
-                                // time after it.
+                                // time after it. The closing sample is checked as well, so a
+                                // single stop bit is sampled too.
                                 if ( currentBitDuration >= targetBitDuration + (shouldBeBitDuration*(settings.stopBits-1)) )
                                 {
+                                    if (!IsSerialInIdleState(dat))
+                                        framingError = true;
                                     timeFrameEnd = index;
                                     // Frames are appended in increasing sample order, which the
                                     // visible-frame searches in rendering rely on.
