@@ -464,11 +464,11 @@ namespace Logic
         {
             if (analyzerNumberSet == false)
                 throw new Exception();
-            results = _results;
             // A new analysis may start only after the previous thread has ended. The thread is a
             // background thread, so it does not keep the process alive.
             if (analyzerThread != null && analyzerThread.IsAlive)
                 throw new Exception("thread is still alive");
+            results = _results;
             analyzerThread = new Thread(new ThreadStart(AnalyzerThread));
             analyzerThread.IsBackground = true;
             analyzerThread.Priority = ThreadPriority.AboveNormal;

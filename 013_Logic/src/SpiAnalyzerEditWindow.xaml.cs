@@ -482,16 +482,16 @@ namespace Logic
                 }
             }
 
-            // settings.enable is an index, not a channel
-            if( this.enableComboBox.SelectedIndex != this.settings.enable )
-                this.enableComboBox.SelectedIndex = this.settings.enable;
-
             // none is always selectable
             {
                 ComboBoxItem item = (ComboBoxItem)this.enableComboBox.Items[8];
                 item.IsEnabled = true;
                 item.Content = "None";
             }
+
+            // settings.enable is an index, not a channel
+            if( this.enableComboBox.SelectedIndex != this.settings.enable )
+                this.enableComboBox.SelectedIndex = this.settings.enable;
         }
 
         /// <summary>
