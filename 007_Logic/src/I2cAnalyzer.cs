@@ -173,7 +173,7 @@ namespace Logic
         /// </summary>
         private void Save()
         {
-            Stream myStream = File.Open(filePath, FileMode.OpenOrCreate);
+            Stream myStream = File.Open(filePath, FileMode.Create);
             BinaryFormatter myFormatter = new BinaryFormatter();
             myFormatter.Serialize(myStream, settings);
             myStream.Close();
@@ -294,9 +294,9 @@ namespace Logic
             if (analyzerNumberSet == false)
                 throw new Exception();
 
-            results = _results;
             if (analyzerThread != null && analyzerThread.IsAlive)
                 throw new System.Exception("thread is still alive");
+            results = _results;
             analyzerThread = new Thread(AnalyzerThread);
             analyzerThread.IsBackground = true;
             analyzerThread.Priority = ThreadPriority.AboveNormal;

@@ -226,9 +226,9 @@ namespace Logic
         {
             if (!analyzerNumberSet) throw new Exception();
 
-            results = _results;
             if (analyzerThread != null && analyzerThread.IsAlive)
                 throw new Exception("thread is still alive");
+            results = _results;
 
             analyzerThread = new Thread(new ThreadStart(AnalyzerThread));
             analyzerThread.IsBackground = true;

@@ -548,7 +548,6 @@ namespace Logic
 			{
 				throw new Exception();
 			}
-			results = _results;
 
 			// Only one analysis at a time. Being a background thread, it does not keep the process
 			// alive.
@@ -556,6 +555,7 @@ namespace Logic
 			{
 				throw new Exception("thread is still alive");
 			}
+			results = _results;
 			analyzerThread = new Thread(AnalyzerThread);
 			analyzerThread.IsBackground = true;
 			analyzerThread.Priority = ThreadPriority.AboveNormal;
