@@ -59,5 +59,39 @@ namespace LogicTests
             Assert.Equal(BitState.DontCare, loaded.trigger.GetBitState(3, 1));
             Directory.Delete(folder, true);
         }
+
+        [Serializable]
+        class OlderSessionFiles
+        {
+            public string sessionFilePath = "session.logicsession";
+            public byte[] sessionFileData = { 1, 2, 3 };
+        }
+
+        class AsSessionFiles : SerializationBinder
+        {
+            public override Type BindToType(string assemblyName, string typeName) { return null; }
+
+            public override void BindToName(Type serializedType, out string assemblyName, out string typeName)
+            {
+                assemblyName = typeof(SessionFiles).Assembly.FullName;
+                typeName = typeof(SessionFiles).FullName;
+            }
+        }
+
+        [Fact]
+        public void AnOlderSessionFileWithoutAnalyzerFilesOpensWithNone()
+        {
+            MemoryStream ms = new MemoryStream();
+            new BinaryFormatter { Binder = new AsSessionFiles() }.Serialize(ms, new OlderSessionFiles());
+            ms.Seek(0, SeekOrigin.Begin);
+
+            BinaryFormatter bFormatIn = new BinaryFormatter();
+            bFormatIn.Binder = new AllowedTypesBinder(typeof(SessionFiles), typeof(System.Collections.Generic.List<string>), typeof(System.Collections.Generic.List<byte[]>));
+            SessionFiles sessionFiles = (SessionFiles)bFormatIn.Deserialize(ms);
+
+            Assert.Equal(new byte[] { 1, 2, 3 }, sessionFiles.sessionFileData);
+            Assert.Empty(sessionFiles.analyzerFilePaths);
+            Assert.Empty(sessionFiles.analyzerFileData);
+        }
     }
 }

@@ -51,6 +51,7 @@ namespace Logic
             try {
                 s = File.Open(filePath, FileMode.Open);
                 System.Runtime.Serialization.Formatters.Binary.BinaryFormatter bFormatter = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
+                bFormatter.Binder = new AllowedTypesBinder(typeof(LogicSettings), typeof(SimpleTrigger), typeof(List<string>));
                 if (s.Length > 0) {
                     logicSettings = (LogicSettings)bFormatter.Deserialize(s);
                     trigger = (SimpleTrigger)bFormatter.Deserialize(s);

@@ -196,6 +196,7 @@ namespace Logic
 
             Stream myStream = File.Open(filePath, FileMode.Open);
             BinaryFormatter myFormatter = new BinaryFormatter();
+            myFormatter.Binder = new AllowedTypesBinder(typeof(I2cAnalyzerSettings), typeof(DisplayBase), typeof(I2cAnalyzerSettings.AddressDisplayMode));
             try
             {
                 settings = (I2cAnalyzerSettings)myFormatter.Deserialize(myStream);

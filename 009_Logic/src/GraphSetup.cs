@@ -5,7 +5,7 @@ namespace Logic
 {
     [Serializable]
 
-    public class GraphSetup
+    public class GraphSetup : ISerializable
     {
         public int zoomLevel;
         public double pan;

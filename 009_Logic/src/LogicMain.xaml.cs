@@ -134,7 +134,7 @@ namespace Logic
                     {
                         startupSessionFileName = Path.GetFileName(sessionFilePath);
                         
-                        var fileStreamIn = File.Open(sessionFilePath, FileMode.Open);
+                        var fileStreamIn = new MemoryStream(File.ReadAllBytes(sessionFilePath));
                         MemoryStream ms = new MemoryStream();
                         GZipStream zipStreamIn = new GZipStream(fileStreamIn, CompressionMode.Decompress);
                         byte[] bufferIn = new byte[4096];
@@ -145,6 +145,7 @@ namespace Logic
                         }
                         zipStreamIn.Close();
                         BinaryFormatter bFormatIn = new BinaryFormatter();
+                        bFormatIn.Binder = new AllowedTypesBinder(typeof(SessionFiles), typeof(List<string>), typeof(List<byte[]>), typeof(GraphSetup), typeof(AcquisitionResults), typeof(CompressedDataSource));
                         ms.Seek(0, SeekOrigin.Begin);
                         SessionFiles sessionFiles = (SessionFiles)bFormatIn.Deserialize(ms);
                         //Localize the crap
@@ -168,6 +169,9 @@ namespace Logic
                     }
                     catch (Exception ex)
                     {
+                        CustomMessageBox box = new CustomMessageBox("The session file " + startupSessionFileName + " could not be opened: " + ex.Message, false);
+                        box.Owner = this;
+                        box.ShowDialog();
                     }
                 }
             }
@@ -1318,7 +1322,10 @@ namespace Logic
                 }
 
                 string version = split[0];
-                urlOfUpdatedVersion = split[1];
+                // only a web address is kept, as the menu item starts whatever it holds
+                Uri updateUri;
+                if (Uri.TryCreate(split[1].Trim(), UriKind.Absolute, out updateUri) && (updateUri.Scheme == Uri.UriSchemeHttp || updateUri.Scheme == Uri.UriSchemeHttps))
+                    urlOfUpdatedVersion = updateUri.AbsoluteUri;
 
                 if (IsVersionGreaterThanOurs(version) == true)
                 {
@@ -1470,7 +1477,7 @@ namespace Logic
             }
             try
             {
-                var fileStreamIn = File.Open(filePath, FileMode.Open);
+                var fileStreamIn = new MemoryStream(File.ReadAllBytes(filePath));
                 MemoryStream ms = new MemoryStream();
                 GZipStream zipStreamIn = new GZipStream(fileStreamIn, CompressionMode.Decompress);
                 byte[] bufferIn = new byte[4096];
@@ -1481,6 +1488,7 @@ namespace Logic
                 }
                 zipStreamIn.Close();
                 BinaryFormatter bFormatIn = new BinaryFormatter();
+                bFormatIn.Binder = new AllowedTypesBinder(typeof(SessionFiles), typeof(List<string>), typeof(List<byte[]>));
                 ms.Seek(0, SeekOrigin.Begin);
                 SessionFiles sessionFiles = (SessionFiles)bFormatIn.Deserialize(ms);
                 ms.Close();

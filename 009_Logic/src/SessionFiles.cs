@@ -7,7 +7,7 @@ namespace Logic
     // for storing binaries for analyzer and session files
 
     [Serializable()]
-    public class SessionFiles
+    public class SessionFiles : ISerializable
     {
         /// <summary>
         /// Holds a session file's bytes together with the analyzer settings files it uses, so they

@@ -99,6 +99,7 @@ namespace Logic
 
             Stream stream = File.Open(settingsFilePath, FileMode.Open);
             BinaryFormatter bformatter = new BinaryFormatter();
+            bformatter.Binder = new AllowedTypesBinder(typeof(OneWireAnalyzerSettings), typeof(DisplayBase));
             try
             {
                 settings = (OneWireAnalyzerSettings)bformatter.Deserialize(stream);

@@ -156,6 +156,7 @@ namespace Logic
 
             Stream stream = File.Open(settingsFilePath, FileMode.Open);
             BinaryFormatter bformatter = new BinaryFormatter();
+            bformatter.Binder = new AllowedTypesBinder(typeof(SerialAnalyzerSettings), typeof(ShiftOrder), typeof(Parity), typeof(Binary), typeof(DisplayBase));
             try
             {
                 settings = (SerialAnalyzerSettings)bformatter.Deserialize(stream);
