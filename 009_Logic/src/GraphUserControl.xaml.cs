@@ -407,8 +407,8 @@ namespace Logic
             if (leftButtonDown)
             {
                 // Drag pan: pixels moved become a fraction of the view width, then seconds, then a
-                // fraction of the total capture time. The result is subtracted from the pan
-                // captured at button-down, so dragging right moves the view earlier.
+                // pan fraction of the time the view can scroll over. The result is subtracted from
+                // the pan captured at button-down, so dragging right moves the view earlier.
                 Vector diff = e.GetPosition(graphDataStackPanel) - leftMouseDownPosition;
                 double diffPx = diff.X;
                 double diffProportion = diffPx / graphDataStackPanel.ActualWidth;
@@ -416,7 +416,7 @@ namespace Logic
                 double width = samplesPerPx * graphDataStackPanel.ActualWidth;
                 double widthS = width / acquisitionResults.SampleRateHz;
                 double diffS = widthS * diffProportion;
-                double diffPan = diffS / acquisitionResults.TotalTimeS;
+                double diffPan = GetPanFromGraphStartingTimeS(diffS);
                 Pan = originalPan - diffPan;
                 Update();
             }
@@ -714,11 +714,12 @@ namespace Logic
                 lastPan = Pan;
             }
 
+            renderer.SetSize(dataGraphs[0].ActualWidth);
             {
                 double proportionVisible = renderer.GetProportionVisible();
                 if (proportionVisible > 1)
                     proportionVisible = 1;
-                if (lastZoom != renderer.ZoomLevel)
+                if (scrollBar.ViewportSize != proportionVisible)
                 {
                     // The scroll bar range is 0 to 1, so the viewport equals the visible fraction
                     // and the thumb size matches the view. The bar is disabled when the whole
@@ -733,7 +734,6 @@ namespace Logic
                 }
             }
 
-            renderer.SetSize(dataGraphs[0].ActualWidth);
             double graphStartingTimeS = GetGraphStartingTimeS();
 
             // All eight drawing contexts stay open across the three passes. Analyzer bottoms are

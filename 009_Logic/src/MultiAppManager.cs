@@ -30,12 +30,23 @@ namespace Logic
 
         /// <summary>
         /// The folder is removed only at finalization, whose timing the garbage collector decides.
+        /// A folder that is gone or still in use then is left, as an exception here would end the
+        /// process.
         /// </summary>
         ~MultiAppManager()
         {
             if (readOnly)
             {
-                Directory.Delete(path, true);
+                try
+                {
+                    Directory.Delete(path, true);
+                }
+                catch (IOException)
+                {
+                }
+                catch (UnauthorizedAccessException)
+                {
+                }
             }
         }
     }

@@ -84,6 +84,23 @@ namespace Logic
             }
         }
 
+        private void OnError( string message )
+        {
+            // thread safe:
+            if( this.CheckAccess() )
+            {
+                CustomMessageBox box = new CustomMessageBox( "The file could not be saved: " + message, false );
+                box.Owner = this;
+                box.ShowDialog();
+                this.Close();
+            }
+            else
+            {
+                // use the dispatcher thread
+                this.Dispatcher.BeginInvoke( System.Windows.Threading.DispatcherPriority.Normal, new OnErrorDelegate( OnError ), message );
+            }
+        }
+
         private void cancelButton_Click( object sender, RoutedEventArgs e )
         {
             // The flag is only checked after each block is written, so cancelling takes effect at
@@ -100,62 +117,79 @@ namespace Logic
         private Thread workerThread;
         /// <summary>
         /// Writes one byte per sample in blocks of 50000 and reports progress after each block. The
-        /// last block is cut short at begin plus length. On cancel, the partial file is deleted.
+        /// last block is cut short at begin plus length. On cancel, the partial file is deleted, and
+        /// so it is when a write fails, which is reported.
         /// </summary>
         private void WorkerThread()
         {
-            FileStream fs = new FileStream( filePath, FileMode.Create );
-
-            int sampleIncrement = 50000;
-            int begin, end, length;
-
-            if( !useSpecialRangeOfSamples )
+            FileStream fs = null;
+            try
             {
-                // save the entire file
-                begin = 0;
-                end = data.Length - 1;
-                length = data.Length;
-            }
-            else
-            {
-                // save a range of samples
-                begin = firstSampleToUse;
-                end = lastSampleToUse;
-                length = end - begin;
-            }
+                fs = new FileStream( filePath, FileMode.Create );
 
-            for( int i = begin; i <= end; i += sampleIncrement )
-            {
-                int length2 = sampleIncrement;
-                if( i + sampleIncrement > begin + length )
-                    length2 = begin + length - i;
+                int sampleIncrement = 50000;
+                int begin, end, length;
 
-                for( int j = 0; j < length2; j++ )
-                    fs.WriteByte( data[i + j] );
-
-                // This reports the fraction done before the current block. Example: with 120000
-                // samples, the reports are 0, 0.42 and 0.83.
-                OnUpdate( (double)( i - begin ) / (double)length );
-
-                if( endWorkerThread )
+                if( !useSpecialRangeOfSamples )
                 {
-                    fs.Close();
-
-                    // delete the bad file
-                    File.Delete( filePath );
-
-                    OnClose();
-                    return;
+                    // save the entire file
+                    begin = 0;
+                    end = data.Length - 1;
+                    length = data.Length;
                 }
-            }
+                else
+                {
+                    // save a range of samples
+                    begin = firstSampleToUse;
+                    end = lastSampleToUse;
+                    length = end - begin;
+                }
 
-            fs.Close();
-            OnClose();
+                for( int i = begin; i <= end; i += sampleIncrement )
+                {
+                    int length2 = sampleIncrement;
+                    if( i + sampleIncrement > begin + length )
+                        length2 = begin + length - i;
+
+                    for( int j = 0; j < length2; j++ )
+                        fs.WriteByte( data[i + j] );
+
+                    // This reports the fraction done before the current block. Example: with 120000
+                    // samples, the reports are 0, 0.42 and 0.83.
+                    OnUpdate( (double)( i - begin ) / (double)length );
+
+                    if( endWorkerThread )
+                    {
+                        fs.Close();
+
+                        // delete the bad file
+                        File.Delete( filePath );
+
+                        OnClose();
+                        return;
+                    }
+                }
+
+                fs.Close();
+                OnClose();
+            }
+            catch( Exception ex )
+            {
+                // A failed write leaves no partial file. Close still releases the handle when it
+                // can't write what the stream holds.
+                if( fs != null )
+                {
+                    try { fs.Close(); } catch( IOException ) { }
+                    File.Delete( filePath );
+                }
+                OnError( ex.Message );
+            }
         }
 
         // thread stuff
         private delegate void OnCloseDelegate();
         private delegate void OnUpdateDelegate( double progress );
+        private delegate void OnErrorDelegate( string message );
         // class vars
         private CompressedDataSource data;
         private string filePath;

@@ -73,6 +73,22 @@ namespace Logic
             }
         }
 
+        private void OnError( string message )
+        {
+            // thread safe:
+            if( this.CheckAccess() )
+            {
+                CustomMessageBox box = new CustomMessageBox( "The file could not be saved: " + message, false );
+                box.Owner = this;
+                box.ShowDialog();
+                this.Close();
+            }
+            else
+            {
+                this.Dispatcher.BeginInvoke( System.Windows.Threading.DispatcherPriority.Normal, new OnErrorDelegate( OnError ), message );
+            }
+        }
+
         private void cancelButton_Click( object sender, RoutedEventArgs e )
         {
             endWorkerThread = true;
@@ -88,67 +104,83 @@ namespace Logic
         /// <summary>
         /// Writes a header line naming the channels, then one line per sample with the level (0 or
         /// 1) of channels 1 to 8, which are bits 0 to 7. Progress is reported every 50000 samples;
-        /// on cancel, the partial file is deleted.
+        /// on cancel, the partial file is deleted, and so it is when a write fails, which is reported.
         /// </summary>
         private void WorkerThread()
         {
-            StreamWriter writer = new StreamWriter( filePath, false );
-
-            int sampleIncrement = 50000;
-            int begin, length;
-
-            if( !useSpecialRangeOfSamples )
+            StreamWriter writer = null;
+            try
             {
-                // save the entire file
-                begin = 0;
-                length = data.Length;
-            }
-            else
-            {
-                // save a range of samples
-                begin = firstSampleToUse;
-                length = lastSampleToUse - firstSampleToUse;
-            }
+                writer = new StreamWriter( filePath, false );
 
-            writer.WriteLine( "Channel 1,Channel 2,Channel 3,Channel 4,Channel 5,Channel 6,Channel 7,Channel 8" );
+                int sampleIncrement = 50000;
+                int begin, length;
 
-            StringBuilder line = new StringBuilder();
-            for( int i = 0; i < length; i++ )
-            {
-                byte sample = data[begin + i];
-                line.Length = 0;
-                for( int channel = 0; channel < 8; channel++ )
+                if( !useSpecialRangeOfSamples )
                 {
-                    if( channel > 0 )
-                        line.Append( ',' );
-                    line.Append( ( sample >> channel ) & 1 );
+                    // save the entire file
+                    begin = 0;
+                    length = data.Length;
                 }
-                writer.WriteLine( line.ToString() );
-
-                if( i % sampleIncrement == 0 )
+                else
                 {
-                    OnUpdate( (double)i / (double)length );
+                    // save a range of samples
+                    begin = firstSampleToUse;
+                    length = lastSampleToUse - firstSampleToUse;
+                }
 
-                    if( endWorkerThread )
+                writer.WriteLine( "Channel 1,Channel 2,Channel 3,Channel 4,Channel 5,Channel 6,Channel 7,Channel 8" );
+
+                StringBuilder line = new StringBuilder();
+                for( int i = 0; i < length; i++ )
+                {
+                    byte sample = data[begin + i];
+                    line.Length = 0;
+                    for( int channel = 0; channel < 8; channel++ )
                     {
-                        writer.Close();
+                        if( channel > 0 )
+                            line.Append( ',' );
+                        line.Append( ( sample >> channel ) & 1 );
+                    }
+                    writer.WriteLine( line.ToString() );
 
-                        // delete the bad file
-                        File.Delete( filePath );
+                    if( i % sampleIncrement == 0 )
+                    {
+                        OnUpdate( (double)i / (double)length );
 
-                        OnClose();
-                        return;
+                        if( endWorkerThread )
+                        {
+                            writer.Close();
+
+                            // delete the bad file
+                            File.Delete( filePath );
+
+                            OnClose();
+                            return;
+                        }
                     }
                 }
-            }
 
-            writer.Close();
-            OnClose();
+                writer.Close();
+                OnClose();
+            }
+            catch( Exception ex )
+            {
+                // A failed write leaves no partial file. Close still releases the handle when it
+                // can't write what the writer holds.
+                if( writer != null )
+                {
+                    try { writer.Close(); } catch( IOException ) { }
+                    File.Delete( filePath );
+                }
+                OnError( ex.Message );
+            }
         }
 
         // thread stuff
         private delegate void OnCloseDelegate();
         private delegate void OnUpdateDelegate( double progress );
+        private delegate void OnErrorDelegate( string message );
         // class vars
         private CompressedDataSource data;
         private string filePath;
