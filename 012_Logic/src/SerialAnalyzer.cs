@@ -585,6 +585,9 @@ namespace Logic
                     break;
             }//look for an idle bit
 
+            // A capture that never goes idle has no run to measure, so the configured rate stays.
+            if (index == LENGTH)
+                return settings.bitRate;
 
             dat = results.data[index];
             if (settings.inverted)
