@@ -529,13 +529,14 @@ namespace Logic
         /// <summary>
         /// Signed times are relative to the trigger, so the pre-trigger span is added back before
         /// converting. The cast truncates toward zero. Example: 1 ms pre-trigger at 1 MHz and a
-        /// time of -0.5 ms give 0.5 ms, which is sample 500.
+        /// time of -0.5 ms give 0.5 ms, which is sample 500. A marker beyond either end of the
+        /// capture gives 0 or TotalSamples.
         /// </summary>
         int GetSampleFromSignedTime(double time)
         {
             time += acquisitionResults.PreTriggerTimeS;
             int sampleNumber = (int)(time * acquisitionResults.SampleRateHz);
-            return sampleNumber;
+            return Math.Max(0, Math.Min(acquisitionResults.TotalSamples, sampleNumber));
         }
 
         double GetMouseTime(double mouseX)
@@ -675,10 +676,10 @@ namespace Logic
                 if (mouseMovingUp)
                     mouseSpeedPxPerS = -mouseSpeedPxPerS;
                 double diff = mouseSpeedPxPerS * timeSinceLastAutoUpdateS;
-                // The pixel step is turned into a pan fraction by dividing by the whole capture's
-                // width in pixels at the current zoom.
+                // The pixel step is turned into seconds by the whole capture's width in pixels at
+                // the current zoom, then into a pan fraction of the time the view can scroll over.
                 double totalPxWidth = GetPxWidthFromTimeWidth(acquisitionResults.TotalTimeS);
-                double diffProportion = diff / totalPxWidth;
+                double diffProportion = GetPanFromGraphStartingTimeS(diff / totalPxWidth * acquisitionResults.TotalTimeS);
                 Pan -= diffProportion;
 
                 Update();

@@ -1028,32 +1028,41 @@ namespace Logic
 
             //zip them up
             String path = dlg.FileName;
-            if (File.Exists(path) == true)
-                File.Delete(path);
-            MemoryStream ms = new MemoryStream();
-            BinaryFormatter bFormat = new BinaryFormatter();
-            bFormat.Serialize(ms, sessionFiles);
-            GraphSetup graphSetup;
-            if (acquisitionEngine.results != null)
+            try
             {
-                graphSetup = graphUserControl.GetGraphSetup();
-                bFormat.Serialize(ms, graphSetup);
-                bFormat.Serialize(ms, acquisitionEngine.results);
+                if (File.Exists(path) == true)
+                    File.Delete(path);
+                MemoryStream ms = new MemoryStream();
+                BinaryFormatter bFormat = new BinaryFormatter();
+                bFormat.Serialize(ms, sessionFiles);
+                GraphSetup graphSetup;
+                if (acquisitionEngine.results != null)
+                {
+                    graphSetup = graphUserControl.GetGraphSetup();
+                    bFormat.Serialize(ms, graphSetup);
+                    bFormat.Serialize(ms, acquisitionEngine.results);
+                }
+                byte[] data = ms.ToArray();
+                ms.Close();
+
+                var fileStream = File.Open(path, FileMode.OpenOrCreate);
+
+                var zipStream = new GZipStream(fileStream, CompressionMode.Compress);
+
+
+                // Write the compressed data  
+                zipStream.Write(data, 0, data.Length);
+
+                // Close the stream 
+                zipStream.Close();
+                fileStream.Close();
             }
-            byte[] data = ms.ToArray();
-            ms.Close();
-
-            var fileStream = File.Open(path, FileMode.OpenOrCreate);
-
-            var zipStream = new GZipStream(fileStream, CompressionMode.Compress);
-
-
-            // Write the compressed data  
-            zipStream.Write(data, 0, data.Length);
-
-            // Close the stream 
-            zipStream.Close();
-            fileStream.Close();
+            catch (Exception ex)
+            {
+                CustomMessageBox box = new CustomMessageBox("The file could not be saved: " + ex.Message, session.logicSettings.useGlass);
+                box.Owner = this;
+                box.ShowDialog();
+            }
         }
 
         void saveBinMenuItem_Click(object sender, RoutedEventArgs e)
@@ -1144,7 +1153,16 @@ namespace Logic
             {
                 return;
             }
-            File.WriteAllText(dlg.FileName, csv);
+            try
+            {
+                File.WriteAllText(dlg.FileName, csv);
+            }
+            catch (Exception ex)
+            {
+                CustomMessageBox box = new CustomMessageBox("The file could not be saved: " + ex.Message, session.logicSettings.useGlass);
+                box.Owner = this;
+                box.ShowDialog();
+            }
         }
 
         void saveScreenshotMenuItem_Click(object sender, RoutedEventArgs e)
@@ -1214,7 +1232,16 @@ namespace Logic
                     default:
                         throw new Exception();
                 }
-                screenshot.Save(dlg.FileName);
+                try
+                {
+                    screenshot.Save(dlg.FileName);
+                }
+                catch (Exception ex)
+                {
+                    CustomMessageBox box = new CustomMessageBox("The file could not be saved: " + ex.Message, session.logicSettings.useGlass);
+                    box.Owner = this;
+                    box.ShowDialog();
+                }
             }
         }
 
@@ -1322,6 +1349,11 @@ namespace Logic
                 }
 
                 string version = split[0];
+                Version parsedVersion;
+                if (Version.TryParse(version, out parsedVersion) == false)
+                {
+                    return;
+                }
                 // only a web address is kept, as the menu item starts whatever it holds
                 Uri updateUri;
                 if (Uri.TryCreate(split[1].Trim(), UriKind.Absolute, out updateUri) && (updateUri.Scheme == Uri.UriSchemeHttp || updateUri.Scheme == Uri.UriSchemeHttps))
