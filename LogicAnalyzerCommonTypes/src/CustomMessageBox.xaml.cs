@@ -22,11 +22,11 @@ namespace Logic
             {
                 // The cast throws if IsChecked is null, which happens only if the checkbox is made
                 // three-state.
-                return (bool)this.dontShowAgainTextBox.IsChecked;
+                return (bool)this.dontShowAgainCheckBox.IsChecked;
             }
             set
             {
-                this.dontShowAgainTextBox.IsChecked = value;
+                this.dontShowAgainCheckBox.IsChecked = value;
             }
         }
 
@@ -46,7 +46,7 @@ namespace Logic
             // Subscribed before InitializeComponent so the handler is attached before any window
             // handle exists; SourceInitialized fires once, when the HWND is created on Show or
             // ShowDialog.
-            this.SourceInitialized += LogicMessageBox_SourceInitialized;
+            this.SourceInitialized += CustomMessageBox_SourceInitialized;
             InitializeComponent();
         }
 
@@ -55,7 +55,7 @@ namespace Logic
             this.displayText = _displayText;
             this.useGlass = _useGlass;
             this.Owner = owner;
-            this.SourceInitialized += LogicMessageBox_SourceInitialized;
+            this.SourceInitialized += CustomMessageBox_SourceInitialized;
             InitializeComponent();
         }
 
@@ -66,7 +66,7 @@ namespace Logic
             this.Owner = owner;
             this.width = _width;
             this.height = _height;
-            this.SourceInitialized += LogicMessageBox_SourceInitialized;
+            this.SourceInitialized += CustomMessageBox_SourceInitialized;
             InitializeComponent();
         }
 
@@ -74,7 +74,7 @@ namespace Logic
         /// Runs after the handle exists but before the window is shown, so glass, text, size and
         /// checkbox visibility set here apply on first display.
         /// </summary>
-        private void LogicMessageBox_SourceInitialized(object sender, EventArgs e)
+        private void CustomMessageBox_SourceInitialized(object sender, EventArgs e)
         {
             this.InitGlass();
             this.text.Text = this.displayText;
@@ -91,7 +91,7 @@ namespace Logic
             // no effect on the checkbox.
             if (showDontshowAgainTextBox)
             {
-                this.dontShowAgainTextBox.Visibility = System.Windows.Visibility.Visible;
+                this.dontShowAgainCheckBox.Visibility = System.Windows.Visibility.Visible;
             }
         }
 
