@@ -14,7 +14,7 @@ namespace Logic
     {
         private string displayText;
         private bool useGlass;
-        private bool showDontshowAgainTextBox = false;
+        private bool showDontShowAgainCheckBox = false;
 
         public bool DontShowAgain
         {
@@ -30,10 +30,10 @@ namespace Logic
             }
         }
 
-        public bool ShowDontShowAgainTextBox
+        public bool ShowDontShowAgainCheckBox
         {
-            get { return showDontshowAgainTextBox; }
-            set { showDontshowAgainTextBox = value; }
+            get { return showDontShowAgainCheckBox; }
+            set { showDontShowAgainCheckBox = value; }
         }
 
         private int width = -1;
@@ -87,9 +87,9 @@ namespace Logic
                 this.Height = height;
             }
 
-            // Set ShowDontShowAgainTextBox before showing; changing it after SourceInitialized has
+            // Set ShowDontShowAgainCheckBox before showing; changing it after SourceInitialized has
             // no effect on the checkbox.
-            if (showDontshowAgainTextBox)
+            if (showDontShowAgainCheckBox)
             {
                 this.dontShowAgainCheckBox.Visibility = System.Windows.Visibility.Visible;
             }

@@ -1188,7 +1188,7 @@ namespace Logic
                 string msg = "Select the area you would like to capture:" + Environment.NewLine;
                 msg += "click-down, drag, then release." + Environment.NewLine;
                 CustomMessageBox box = new CustomMessageBox(msg, session.logicSettings.useGlass, this);
-                box.ShowDontShowAgainTextBox = true;
+                box.ShowDontShowAgainCheckBox = true;
                 box.ShowDialog();
                 session.logicSettings.dontShowScreenshotRegionMessageBox = box.DontShowAgain;
                 session.Save();
