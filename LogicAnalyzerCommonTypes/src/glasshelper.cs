@@ -64,8 +64,8 @@ namespace Logic
                 throw new Exception();
 
             // get hwnd.
-            var desktopHWND = new WindowInteropHelper(window).Handle;
-            if (desktopHWND == IntPtr.Zero)
+            var hwnd = new WindowInteropHelper(window).Handle;
+            if (hwnd == IntPtr.Zero)
                 throw new InvalidOperationException("The Window must be shown before extending glass.");
 
             // set window properties.
@@ -73,17 +73,17 @@ namespace Logic
             // The original composition color is saved before being overwritten, so DisableGlass
             // can put it back. Both values are static, so only one window's originals are kept at
             // a time.
-            windowColor = HwndSource.FromHwnd(desktopHWND).CompositionTarget.BackgroundColor;
+            windowColor = HwndSource.FromHwnd(hwnd).CompositionTarget.BackgroundColor;
             window.Background = Brushes.Transparent;
             // Both the WPF background and the window's composition background must be transparent,
             // or the glass frame stays hidden behind opaque paint.
-            HwndSource.FromHwnd(desktopHWND).CompositionTarget.BackgroundColor = Colors.Transparent;
+            HwndSource.FromHwnd(hwnd).CompositionTarget.BackgroundColor = Colors.Transparent;
 
             // glass frame.
             MARGINS margins = new MARGINS(new Thickness(-1));
             // A margin of -1 on every side extends the frame over the whole client area, giving
             // the "sheet of glass" effect.
-            DwmExtendFrameIntoClientArea(desktopHWND, ref margins);
+            DwmExtendFrameIntoClientArea(hwnd, ref margins);
         }
 
         public static void DisableGlass(Window window)
@@ -93,18 +93,18 @@ namespace Logic
                 throw new Exception();
 
             // get hwnd.
-            var desktopHWND = new WindowInteropHelper(window).Handle;
-            if (desktopHWND == IntPtr.Zero)
+            var hwnd = new WindowInteropHelper(window).Handle;
+            if (hwnd == IntPtr.Zero)
                 throw new Exception();
 
             // restore window properties.
             window.Background = windowBackground;
-            HwndSource.FromHwnd(desktopHWND).CompositionTarget.BackgroundColor = windowColor;
+            HwndSource.FromHwnd(hwnd).CompositionTarget.BackgroundColor = windowColor;
 
             // unglass frame.
             MARGINS margins = new MARGINS(new Thickness(0));
             // Zero margins shrink the frame back to its normal border.
-            DwmExtendFrameIntoClientArea(desktopHWND, ref margins);
+            DwmExtendFrameIntoClientArea(hwnd, ref margins);
         }
     }
 }
