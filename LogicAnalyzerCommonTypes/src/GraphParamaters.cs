@@ -77,10 +77,10 @@ namespace Logic
             // whole pixel column.
             if (samplesPerPx >= 1)
             {
-                int minPixel = (int)(results.TotalSamples / samplesPerPx);
+                int totalPixels = (int)(results.TotalSamples / samplesPerPx);
                 // The window start is converted to a whole pixel of the full capture so the
                 // returned column lines up with that grid.
-                int minPixel2 = (int)(graphStartingTimeS / results.TotalTimeS * minPixel);
+                int startPixel = (int)(graphStartingTimeS / results.TotalTimeS * totalPixels);
                 int pixelAtSample = (int)(sample / samplesPerPx);
                 int firstSampleInPixel = (int)((pixelAtSample) * (samplesPerPx));
                 int lastSampleInPixel = (int)((pixelAtSample + 1) * (samplesPerPx));
@@ -94,7 +94,7 @@ namespace Logic
                 {
                     pixelAtSample += 1;
                 }
-                return pixelAtSample - minPixel2;
+                return pixelAtSample - startPixel;
             }
             else
             {
