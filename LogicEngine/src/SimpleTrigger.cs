@@ -204,14 +204,14 @@ namespace Logic
         /// </summary>
         private bool Match(int depth, int intToTest)
         {
-            int temp;
+            int mismatchedBits;
             // XOR leaves a 1 wherever the word differs from the expected value; masking out the
             // don't-care bits leaves only differences that count. Example: value 1010, word 1000,
             // don't-cares 0010 gives 0010, masked to 0, so it matches.
-            temp = definitionValues[depth] ^ intToTest;
-            temp &= ~(definitionDontCares[depth]);
+            mismatchedBits = definitionValues[depth] ^ intToTest;
+            mismatchedBits &= ~(definitionDontCares[depth]);
 
-            if (temp == 0)
+            if (mismatchedBits == 0)
             {
                 return true;
             }
