@@ -247,13 +247,13 @@ namespace LogicInterfaceNamespace
             ConnectSetup();
 
             //register for changes
-            bool ret = deviceManager.RegisterForDeviceNotifications(logicDevicePath, usbForm.Handle, logicGuid, ref deviceNotificationHandle);
+            bool registered = deviceManager.RegisterForDeviceNotifications(logicDevicePath, usbForm.Handle, logicGuid, ref deviceNotificationHandle);
 
             if (OnDebug != null)
                 OnDebug("deviceManager.RegisterForDeviceNotifications returned true");
 
             // This throws after ConnectSetup has already run.
-            if (ret == false)  //if registration fails, we will not detact disconnects..
+            if (registered == false)  //if registration fails, we will not detact disconnects..
                 throw new Exception();
 
         }
@@ -496,8 +496,7 @@ namespace LogicInterfaceNamespace
             command[0] = 4;
             command[1] = val;
 
-            int cmdBytesWritten = command.Length;
-            logicDevice.SendViaBulkTransfer(command, (UInt32)cmdBytesWritten);
+            logicDevice.SendViaBulkTransfer(command, (UInt32)command.Length);
         }
 
         public void Restart(int options)
@@ -626,7 +625,7 @@ namespace LogicInterfaceNamespace
 
             // This is computed before readThreadReady is set, so StartSimulation returns with
             // transferSize already updated.
-            transferSize = transferSize = ComputeTransferSize(SampleRateHz);
+            transferSize = ComputeTransferSize(SampleRateHz);
 
             readThreadReady.Set();
             int dataVal = 0;
@@ -685,8 +684,7 @@ namespace LogicInterfaceNamespace
             command[0] = 1;
             command[1] = gpifPauses;
 
-            int cmdBytesWritten = command.Length;
-            logicDevice.SendViaBulkTransfer(command, (UInt32)cmdBytesWritten);
+            logicDevice.SendViaBulkTransfer(command, (UInt32)command.Length);
         }
 
         private void SendStopCommand()
@@ -694,9 +692,7 @@ namespace LogicInterfaceNamespace
             Byte[] command = new byte[1];
             command[0] = 2;
 
-            int cmdBytesWritten = command.Length;
-
-            logicDevice.SendViaBulkTransfer(command, (UInt32)cmdBytesWritten);
+            logicDevice.SendViaBulkTransfer(command, (UInt32)command.Length);
         }
 
         private void SendRestartCommand()
@@ -705,8 +701,7 @@ namespace LogicInterfaceNamespace
             command[0] = 3;
             command[1] = gpifPauses;
 
-            int cmdBytesWritten = command.Length;
-            logicDevice.SendViaBulkTransfer(command, (UInt32)cmdBytesWritten);
+            logicDevice.SendViaBulkTransfer(command, (UInt32)command.Length);
         }
 
         private void ReadThread()

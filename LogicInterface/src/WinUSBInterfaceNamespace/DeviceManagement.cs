@@ -117,7 +117,7 @@ namespace WinUSBInterfaceNamespace
             {
                 // Assumes 2-byte characters after a 32-byte prefix. Example: dbch_size 132 gives
                 // (132 - 32) / 2 = 50 characters.
-                devNameLength = System.Convert.ToInt32((devBroadcastHeader.dbch_size - 32) / 2);
+                devNameLength = (devBroadcastHeader.dbch_size - 32) / 2;
                 devBroadcastDeviceInterface1.dbcc_name = new char[devNameLength + 1];
                 Marshal.PtrToStructure(m.LParam, devBroadcastDeviceInterface1);
                 string currentDevicePath = new string(devBroadcastDeviceInterface1.dbcc_name, 0, devNameLength);
@@ -177,7 +177,7 @@ namespace WinUSBInterfaceNamespace
             IntPtr pDevice = new IntPtr();
             int memberIndex = 0;
             Boolean success = new Boolean();
-            SP_DEVICE_INTERFACE_DATA SP_DEVICE_INTERFACE_DATA = new SP_DEVICE_INTERFACE_DATA();
+            SP_DEVICE_INTERFACE_DATA deviceInterfaceData = new SP_DEVICE_INTERFACE_DATA();
             deviceInfoTable = SetupDiGetClassDevs(ref myGuid, null, (IntPtr)0, DIGCF_PRESENT | DIGCF_DEVICEINTERFACE);
             //enumerate through all devices in Set
 
@@ -186,13 +186,13 @@ namespace WinUSBInterfaceNamespace
             do
             {
                 // cbSize must be set before each enumeration call.
-                SP_DEVICE_INTERFACE_DATA.cbSize = Marshal.SizeOf(SP_DEVICE_INTERFACE_DATA);
+                deviceInterfaceData.cbSize = Marshal.SizeOf(deviceInterfaceData);
                 success = SetupDiEnumDeviceInterfaces
                     (deviceInfoTable,
                     (IntPtr)0,//No extra Device information
                     ref myGuid,//My GUID
                     memberIndex,//The member index of device
-                    ref SP_DEVICE_INTERFACE_DATA);//Get information here :)
+                    ref deviceInterfaceData);//Get information here :)
 
                 if (!(success)) //no more devices in this set, exit
                 {
@@ -203,7 +203,7 @@ namespace WinUSBInterfaceNamespace
                     //first call only gets the required buffer size
                     SetupDiGetDeviceInterfaceDetail
                         (deviceInfoTable,
-                        ref SP_DEVICE_INTERFACE_DATA,
+                        ref deviceInterfaceData,
                         IntPtr.Zero,
                         0,
                         ref bufferSize,
@@ -224,7 +224,7 @@ namespace WinUSBInterfaceNamespace
                     Marshal.WriteInt32(pDevice, detailDataSize);
                     SetupDiGetDeviceInterfaceDetail
                         (deviceInfoTable,
-                        ref SP_DEVICE_INTERFACE_DATA,
+                        ref deviceInterfaceData,
                         pDevice,
                         bufferSize,
                         ref bufferSize,
