@@ -584,14 +584,14 @@ namespace Logic
 				i = 0, data = 0, startOfCurrentFrame = 0,
 				lastBit = 0, curBit = 0,
 				startingSampleOfBit = 0, countingFor = 0,
-				pxPerBit = results.SampleRateHz / 200000,
+				thdrSamples = results.SampleRateHz / 200000,
 				bitCount = 0;
 			
 			bool edgeFound = false;
 			byte bitPhase = 0;
-			int currentBit;
+			int currentSample;
 			
-			bool rising = false, mak = false, prevSak = false, currentSak = false;
+			bool rising = false, mak = false, prevScio = false, currentScio = false;
 			
 			double period = 1.0 / results.SampleRateHz;
 			double length, nextEvent = 0, armed = 0, bitPeriod = 0, idleCount = 0;
@@ -601,10 +601,10 @@ namespace Logic
 
 			for (i = 0; i < totalSamples; i++)
 			{
-				currentBit = results.data[i];
+				currentSample = results.data[i];
 
-				prevSak = currentSak;
-				currentSak = ((currentBit & scioMask) != 0);
+				prevScio = currentScio;
+				currentScio = ((currentSample & scioMask) != 0);
 
 				if (i % 100000 == 0)
 				{
@@ -614,7 +614,7 @@ namespace Logic
 					}
 				}
 
-				if (!currentSak)
+				if (!currentScio)
 				{
 					// A clear sample after at least 600 µs of set samples is a standby pulse and
 					// resets the decoder whatever state it was in. The edge lists are cleared
@@ -648,7 +648,7 @@ namespace Logic
 				switch (state)
 				{
 					case UNIOState.Standby:
-						if (!currentSak)
+						if (!currentScio)
 						{
 							startingSampleOfBit = i;
 							state = UNIOState.Thdr;
@@ -657,11 +657,11 @@ namespace Logic
 						// Data break out of the switch to run it.
 						continue;
 					case UNIOState.Thdr:
-						if (currentSak)
+						if (currentScio)
 						{
-							// The Thdr low must last more than pxPerBit samples, SampleRateHz /
+							// The Thdr low must last more than thdrSamples samples, SampleRateHz /
 							// 200000, which is 5 µs; shorter lows go back to Standby.
-							if ((i - startingSampleOfBit) > pxPerBit)
+							if ((i - startingSampleOfBit) > thdrSamples)
 							{
 								state = UNIOState.StartHdr;
 								bitCount = 0;
@@ -676,14 +676,14 @@ namespace Logic
 						}
 						continue;
 					case UNIOState.StartHdr:
-						if (prevSak != currentSak)
+						if (prevScio != currentScio)
 						{
 							bitCount++;
 							// The 9th edge belongs to the MAK bit, so only the first 8 are kept as
 							// the header's tick marks.
 							if (bitCount < 9)
 							{
-								if (currentSak)
+								if (currentScio)
 									dataRisingEdges.Add(i);
 								else
 									dataFallingEdges.Add(i);
@@ -756,7 +756,7 @@ namespace Logic
 
 				if ((bitPhase == 1) || (bitPhase == 2))
 				{
-					if (prevSak != currentSak)
+					if (prevScio != currentScio)
 					{
 						// A mid-bit edge resyncs the clock: half a period remains until the bit
 						// ends, and phase 2 with armed cleared reaches phase 3 a quarter later.
@@ -764,11 +764,11 @@ namespace Logic
 						nextEvent = bitPeriod / 2;
 						armed = 0;
 						bitPhase = 2;
-						if (currentSak)
+						if (currentScio)
 							dataRisingEdges.Add(i);
 						else
 							dataFallingEdges.Add(i);
-						rising = currentSak;
+						rising = currentScio;
 						edgeFound = true;
 					}
 				}
@@ -924,10 +924,10 @@ namespace Logic
 			UNIOFrame f;
 			FormattedText theText;
 
-			PolyBezierSegment e, t;
-			PathFigure g;
-			PathGeometry h;
-			SolidColorBrush bc;
+			PolyBezierSegment boxSegment, tabSegment;
+			PathFigure figure;
+			PathGeometry geometry;
+			SolidColorBrush fillBrush;
 			Color bottomColor, topColor;
 			LinearGradientBrush topBrush;
 			double startingFrameTimeS = 0, endingFrameTimeS = 0;
@@ -980,31 +980,31 @@ namespace Logic
 					double centered = left + periodPx / 2.0 - width / 2.0;
 					centered = (int)centered + 0.5;
 
-					e = GetRoundedRectangle(centered, top, width, height, radius);
-					e.IsStroked = true;
+					boxSegment = GetRoundedRectangle(centered, top, width, height, radius);
+					boxSegment.IsStroked = true;
 
-					g = new PathFigure();
-					g.StartPoint = e.Points[e.Points.Count - 1];
-					g.Segments.Add(e);
+					figure = new PathFigure();
+					figure.StartPoint = boxSegment.Points[boxSegment.Points.Count - 1];
+					figure.Segments.Add(boxSegment);
 
-					h = new PathGeometry();
-					h.Figures.Add(g);
-					h.Freeze();
+					geometry = new PathGeometry();
+					geometry.Figures.Add(figure);
+					geometry.Freeze();
 
-					bc = new SolidColorBrush(System.Windows.Media.Color.FromArgb(200, 0, 0, 0));
-					dcs[settings.scio].DrawGeometry(bc, new System.Windows.Media.Pen(new SolidColorBrush(signalColors[settings.scio]), 1), h);
+					fillBrush = new SolidColorBrush(System.Windows.Media.Color.FromArgb(200, 0, 0, 0));
+					dcs[settings.scio].DrawGeometry(fillBrush, new System.Windows.Media.Pen(new SolidColorBrush(signalColors[settings.scio]), 1), geometry);
 
 					// The tab covers the upper half of the box, inset half a pixel, and is filled
 					// with the grey-to-black gradient.
-					t = GetRoundedTab(centered + 0.5, top + 0.5, width - 1, height / 2 - 0.5, radius - 0.5);
-					t.IsStroked = false;
-					g = new PathFigure();
-					g.StartPoint = t.Points[t.Points.Count - 1];
-					g.Segments.Add(t);
+					tabSegment = GetRoundedTab(centered + 0.5, top + 0.5, width - 1, height / 2 - 0.5, radius - 0.5);
+					tabSegment.IsStroked = false;
+					figure = new PathFigure();
+					figure.StartPoint = tabSegment.Points[tabSegment.Points.Count - 1];
+					figure.Segments.Add(tabSegment);
 
-					h = new PathGeometry();
-					h.Figures.Add(g);
-					h.Freeze();
+					geometry = new PathGeometry();
+					geometry.Figures.Add(figure);
+					geometry.Freeze();
 
 					bottomColor = new Color();
 					topColor = new Color();
@@ -1020,7 +1020,7 @@ namespace Logic
 						throw new Exception("settings.scio is " + settings.scio + " and dcs.Length is " + dcs.Length);
 					}
 					topBrush = new LinearGradientBrush(topColor, bottomColor, 90);
-					dcs[settings.scio].DrawGeometry(topBrush, null, h);
+					dcs[settings.scio].DrawGeometry(topBrush, null, geometry);
 
 					dcs[settings.scio].DrawText(theText, new Point(left + periodPx / 2.0 - theText.Width / 2.0, top));
 				}
@@ -1516,10 +1516,10 @@ namespace Logic
 
 		private void RenderRising(DrawingContext dc, int[] pxs, bool[] renderPxs)
 		{
-			int num = pxs.Length;
+			int count = pxs.Length;
 			List<PathFigure> figures = new List<PathFigure>();
 
-			for (int i = 0; i < num; i++)
+			for (int i = 0; i < count; i++)
 			{
 				if (renderPxs[i])
 				{
@@ -1533,30 +1533,30 @@ namespace Logic
 					lines[2] = new Point(pxs[i] + 0.5 + dist, graphMidY + dist / 2.0 + 0.5);
 					lines[3] = lines[0];
 
-					PathFigure g = new PathFigure();
-					g.StartPoint = lines[0];
-					g.Segments.Add(new PolyLineSegment(lines, false));
-					figures.Add(g);
+					PathFigure figure = new PathFigure();
+					figure.StartPoint = lines[0];
+					figure.Segments.Add(new PolyLineSegment(lines, false));
+					figures.Add(figure);
 				}
 			}
 
-			PathGeometry h = new PathGeometry();
-			foreach (PathFigure g in figures)
+			PathGeometry geometry = new PathGeometry();
+			foreach (PathFigure figure in figures)
 			{
-				h.Figures.Add(g);
+				geometry.Figures.Add(figure);
 			}
-			h.Freeze();
+			geometry.Freeze();
 
-			dc.DrawGeometry(System.Windows.Media.Brushes.White, null, h);
+			dc.DrawGeometry(System.Windows.Media.Brushes.White, null, geometry);
 		}
 
 
 		private void RenderFalling(DrawingContext dc, int[] pxs, bool[] renderPxs)
 		{
-			int num = pxs.Length;
+			int count = pxs.Length;
 			List<PathFigure> figures = new List<PathFigure>();
 
-			for (int i = 0; i < num; i++)
+			for (int i = 0; i < count; i++)
 			{
 				if (renderPxs[i])
 				{
@@ -1568,21 +1568,21 @@ namespace Logic
 					lines[2] = new Point(pxs[i] + 0.5 + dist, graphMidY - (dist / 2.0) + 0.5);
 					lines[3] = lines[0];
 
-					PathFigure g = new PathFigure();
-					g.StartPoint = lines[0];
-					g.Segments.Add(new PolyLineSegment(lines, false));
-					figures.Add(g);
+					PathFigure figure = new PathFigure();
+					figure.StartPoint = lines[0];
+					figure.Segments.Add(new PolyLineSegment(lines, false));
+					figures.Add(figure);
 				}
 			}
 
-			PathGeometry h = new PathGeometry();
-			foreach (PathFigure g in figures)
+			PathGeometry geometry = new PathGeometry();
+			foreach (PathFigure figure in figures)
 			{
-				h.Figures.Add(g);
+				geometry.Figures.Add(figure);
 			}
-			h.Freeze();
+			geometry.Freeze();
 
-			dc.DrawGeometry(System.Windows.Media.Brushes.White, null, h);
+			dc.DrawGeometry(System.Windows.Media.Brushes.White, null, geometry);
 		}
 
 
