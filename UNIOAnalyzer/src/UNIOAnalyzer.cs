@@ -610,7 +610,7 @@ namespace Logic
 				{
 					if (OnAnalyzerProgress != null)
 					{
-						OnAnalyzerProgress((double)i / (double)totalSamples);
+						OnAnalyzerProgress((double)i / totalSamples);
 					}
 				}
 
@@ -694,7 +694,7 @@ namespace Logic
 								// of its 8 bits, and the 9th edge is the start of the MAK bit, so
 								// 9 edges after countingFor span exactly 8 bit periods. With the
 								// simulator's 5 µs half bit, 80 µs / 8 = 10 µs per bit.
-								length = (double)(i - countingFor) / (double)(results.SampleRateHz) / 8.0;
+								length = (double)(i - countingFor) / results.SampleRateHz / 8.0;
 								// Only bit periods from 10 µs to 100 µs (10 to 100 kHz) are
 								// accepted; anything else drops to Idle until the next standby
 								// pulse.
