@@ -62,12 +62,12 @@ namespace Logic
 
             // Glass and combo box setup wait until the window handle exists and the XAML controls
             // are built.
-            SourceInitialized += new EventHandler(SerialAnalyzerEditWindow_SourceInitialized);
+            SourceInitialized += new EventHandler(UNIOAnalyzerEditWindow_SourceInitialized);
 
             InitializeComponent();
         }
 
-        void SerialAnalyzerEditWindow_SourceInitialized(object sender, EventArgs e)
+        void UNIOAnalyzerEditWindow_SourceInitialized(object sender, EventArgs e)
         {
             InitGlass();
 
@@ -207,11 +207,11 @@ namespace Logic
 
         void NotEnoughSignals()
         {
-            string str = "We're sorry, but there aren’t enough unused input signals left to assign to this analyzer.  Try turning off other analyzers to free up some signals.";
+            string message = "We're sorry, but there aren’t enough unused input signals left to assign to this analyzer.  Try turning off other analyzers to free up some signals.";
             
-            CustomMessageBox msg = new CustomMessageBox(str, useGlass);
-            msg.Owner = owner;
-            msg.ShowDialog();
+            CustomMessageBox box = new CustomMessageBox(message, useGlass);
+            box.Owner = owner;
+            box.ShowDialog();
 
             cantContinue = true;
         }
