@@ -60,7 +60,7 @@ namespace Logic
             lines.Add("Time [s],Event" + Environment.NewLine);
             foreach (OneWireFrame frame in frameList)
             {
-                double time = ((double)frame.displayStartingSample / (double)results.TotalSamples * results.TotalTimeS) - results.PreTriggerTimeS;
+                double time = ((double)frame.displayStartingSample / results.TotalSamples * results.TotalTimeS) - results.PreTriggerTimeS;
                 lines.Add(String.Format("\"{0:0.0000000}\"", time) + "," + GetFormattedValue(frame) + Environment.NewLine);
             }
             return String.Join("", lines.ToArray());
@@ -268,7 +268,7 @@ namespace Logic
             {
                 if (index % 100000 == 0)
                     if (OnAnalyzerProgress != null)
-                        OnAnalyzerProgress((double)index / (double)length);
+                        OnAnalyzerProgress((double)index / length);
 
                 bool high = (results.data[index] & mask) != 0;
                 if (wasHigh && !high)
