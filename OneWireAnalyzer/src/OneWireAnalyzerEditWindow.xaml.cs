@@ -128,18 +128,18 @@ namespace Logic
             {
                 bool avalible = this.IsSignalAvalible( i );
                 // Channels are shown 1-based, so index 0 displays as "(1) name".
-                int index = i + 1;
+                int number = i + 1;
 
                 var comboItem = (ComboBoxItem)this.oneWireComboBox.Items[ i ];
                 comboItem.IsEnabled = avalible;
 
                 if( avalible == true )
                 {
-                    comboItem.Content = "(" + index + ") " +  this.signalNames[ i ];
+                    comboItem.Content = "(" + number + ") " +  this.signalNames[ i ];
                 }
                 else
                 {
-                    comboItem.Content = "(" + index + ") " + signalNames[i] + " (in use by other analyzer inputs)";
+                    comboItem.Content = "(" + number + ") " + signalNames[i] + " (in use by other analyzer inputs)";
                 }
             }
 
