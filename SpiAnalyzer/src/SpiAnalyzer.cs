@@ -591,12 +591,12 @@ namespace Logic
                     dcs[settings.miso].DrawGeometry(tabBrush, null, roundPathGeometry);
 
 
-                FormattedText mosiText = GetFormattedText(sf.mosi);
-                dcs[settings.mosi].DrawText(mosiText, new Point(beginPx + (widthPx / 2.0) - (mosiText.Width / 2.0), top));
+                FormattedText valueText = GetFormattedText(sf.mosi);
+                dcs[settings.mosi].DrawText(valueText, new Point(beginPx + (widthPx / 2.0) - (valueText.Width / 2.0), top));
                 if (settings.miso < 8)
                 {
-                    mosiText = GetFormattedText(sf.miso);
-                    dcs[settings.miso].DrawText(mosiText, new Point(beginPx + (widthPx / 2.0) - (mosiText.Width / 2.0), top));
+                    valueText = GetFormattedText(sf.miso);
+                    dcs[settings.miso].DrawText(valueText, new Point(beginPx + (widthPx / 2.0) - (valueText.Width / 2.0), top));
                 }
             }
         }
@@ -923,18 +923,18 @@ namespace Logic
         bool GetStartingFrameIfItExists(ref int startingFrame)
         {
             int i;
-            int num = frameList.Count;
+            int frameCount = frameList.Count;
             // Frames are in time order. The candidate is the first frame ending after the view
             // start; if it starts after the view end, nothing is visible.
-            if (num == 0)
+            if (frameCount == 0)
                 return false;
-            for (i = 0; i < num; i++)
+            for (i = 0; i < frameCount; i++)
             {
                 double frameEndingTimeS = (double)frameList[i].displayEndingSample / info.SamplesPerS;
                 if (frameEndingTimeS > info.GraphStartingTimeS)
                     break;
             }
-            if (i == num)
+            if (i == frameCount)
                 return false;
             double frameStartingTimeS = (double)frameList[i].displayStartingSample / info.SamplesPerS;
             if (frameStartingTimeS > info.GraphEndingTimeS)
@@ -948,11 +948,11 @@ namespace Logic
         int GetEndingFrame(int startingFrame)
         {
             int i;
-            int num = frameList.Count;
-            if (startingFrame >= num)
+            int frameCount = frameList.Count;
+            if (startingFrame >= frameCount)
                 throw new Exception();
 
-            for (i = startingFrame; i < num; i++)
+            for (i = startingFrame; i < frameCount; i++)
             {
                 double frameStartingTimeS = (double)frameList[i].displayStartingSample / info.SamplesPerS;
                 if (frameStartingTimeS > info.GraphEndingTimeS)
