@@ -247,7 +247,7 @@ namespace Logic
 
             // Clear only this analyzer's channel bits so other channels keep their values, then OR
             // in this analyzer's levels.
-            existingData = (byte)(existingData & (byte)mask);
+            existingData = (byte)(existingData & mask);
             existingData |= GenerateSpiByte();
 
             return;
@@ -780,8 +780,7 @@ namespace Logic
             for (int i = startingFrame; i <= endingFrame; i++)
                 foreach (int clockEdgeSample in frameList[i].clockEdgeSamples)
                 {
-                    double px = info.GetPxFromSample(clockEdgeSample);
-                    pxs.Add((int)px);
+                    pxs.Add((int)info.GetPxFromSample(clockEdgeSample));
                 }
 
             int[] pixelsLocal = pxs.ToArray();
