@@ -156,7 +156,7 @@ namespace Logic
 
                     // This reports the fraction done before the current block. Example: with 120000
                     // samples, the reports are 0, 0.42 and 0.83.
-                    OnUpdate( (double)( i - begin ) / (double)length );
+                    OnUpdate( (double)( i - begin ) / length );
 
                     if( endWorkerThread )
                     {

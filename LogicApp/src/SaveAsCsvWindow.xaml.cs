@@ -146,7 +146,7 @@ namespace Logic
 
                     if( i % sampleIncrement == 0 )
                     {
-                        OnUpdate( (double)i / (double)length );
+                        OnUpdate( (double)i / length );
 
                         if( endWorkerThread )
                         {
