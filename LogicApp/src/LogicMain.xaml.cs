@@ -742,8 +742,7 @@ namespace Logic
         {
             double rate = sampleRate;
             rate /= 1e6;
-            string ret = rate.ToString() + "MHz";
-            return ret;
+            return rate.ToString() + "MHz";
         }
 
         int[] GetAvalibleSampleRates()
@@ -1285,8 +1284,7 @@ namespace Logic
         {
             if (this.CheckAccess() == true)
             {
-                bool ret = analyzerManager.RunAnalyzer(graphUserControl.AcqResults);
-                if (ret)
+                if (analyzerManager.RunAnalyzer(graphUserControl.AcqResults))
                 {
                     saveBinBetweenTiminigMarkersMenuItem.IsEnabled = false;
                     saveCsvBetweenTiminigMarkersMenuItem.IsEnabled = false;
@@ -1300,8 +1298,7 @@ namespace Logic
         {
             if (this.CheckAccess() == true)
             {
-                bool ret = analyzerManager.RunAnalyzer(graphUserControl.AcqResults);
-                if (ret)
+                if (analyzerManager.RunAnalyzer(graphUserControl.AcqResults))
                 {
                     saveBinBetweenTiminigMarkersMenuItem.IsEnabled = true;
                     saveCsvBetweenTiminigMarkersMenuItem.IsEnabled = true;
