@@ -313,8 +313,8 @@ namespace Logic
         {
             //called if the user clicks an analyzer
             SetGraphInvalid();
-            bool combinerClicked = analyzerManager.Click(optionsMenuItem, sender, this, session, !(acquisitionEngine.Connected));
-            if (combinerClicked == true)
+            bool analyzerChanged = analyzerManager.Click(optionsMenuItem, sender, this, session, !(acquisitionEngine.Connected));
+            if (analyzerChanged == true)
             {
                 if (acquisitionEngine.results != null)
                 {
@@ -748,8 +748,8 @@ namespace Logic
         int[] GetAvalibleSampleRates()
         {
             List<int> ret = new List<int>();
-            int num = sampleRateComboBox.Items.Count;
-            for (int i = 0; i < num; i++)
+            int itemCount = sampleRateComboBox.Items.Count;
+            for (int i = 0; i < itemCount; i++)
             {
                 string stringItem = ((ComboBoxItem)sampleRateComboBox.Items[i]).Content.ToString();
                 stringItem = stringItem.Replace(" M Samples", "");
@@ -789,8 +789,8 @@ namespace Logic
 
         void UpdateSamplesAndFrequencyComboBoxes()
         {
-            int num = sampleRateComboBox.Items.Count;
-            for (int i = 0; i < num; i++)
+            int itemCount = sampleRateComboBox.Items.Count;
+            for (int i = 0; i < itemCount; i++)
             {
                 ComboBoxItem item = (ComboBoxItem)sampleRateComboBox.Items[i];
                 double sampleRate = GetComboBoxItem(ref item);
@@ -799,8 +799,8 @@ namespace Logic
 
 
             double currentSampleRateHz = session.logicSettings.SampleRateHz;
-            num = samplesComboBox.Items.Count;
-            for (int i = 0; i < num; i++)
+            itemCount = samplesComboBox.Items.Count;
+            for (int i = 0; i < itemCount; i++)
             {
                 ComboBoxItem item = (ComboBoxItem)samplesComboBox.Items[i];
                 double samples = GetComboBoxItem(ref item);
