@@ -32,8 +32,8 @@ namespace Logic
                 m.Header = "Analyzer " + (i+1).ToString();
 
                 m.Items.Clear();
-                List<MenuItem> em = analyzers[i].GetMenuItems( callback );
-                foreach( MenuItem j in em )
+                List<MenuItem> menuItems = analyzers[i].GetMenuItems( callback );
+                foreach( MenuItem j in menuItems )
                     m.Items.Add( j );
 
                 analyzerMenus.Add( m );
