@@ -44,10 +44,10 @@ namespace Logic
             InitializeComponent();
 
             // The combo boxes are filled only once the window handle exists.
-            this.SourceInitialized += new EventHandler(SpiAnalyzerEditWindow_SourceInitialized);
+            this.SourceInitialized += new EventHandler(I2cAnalyzerEditWindow_SourceInitialized);
         }
 
-        void SpiAnalyzerEditWindow_SourceInitialized(object sender, EventArgs e)
+        void I2cAnalyzerEditWindow_SourceInitialized(object sender, EventArgs e)
         {
             // WasSuccessful stays false unless Save passes validation, so closing by Cancel,
             // Escape or the title bar reports failure.
