@@ -327,7 +327,7 @@ namespace Logic
 
             info = graphParamaters;
             graphTopY = 5;
-            graphBottomY = (double)info.GraphHeightPx - 5;
+            graphBottomY = info.GraphHeightPx - 5;
             // The midline is snapped to a pixel centre. For example, a height of 100 gives bottom
             // 95 and mid (int)(45+5)+0.5 = 50.5, so one-pixel marks stay sharp.
             graphMidY = (int)(((graphBottomY - graphTopY) / 2.0) + graphTopY) + 0.5;
@@ -389,7 +389,7 @@ namespace Logic
             c2.R = (byte)r;
             c2.G = (byte)g;
             c2.B = (byte)b;
-            c2.A = (byte)255;
+            c2.A = 255;
             LinearGradientBrush brush = new LinearGradientBrush(c2, c1, 90);
             dc.DrawGeometry(brush, null, pathGeometry);
         }

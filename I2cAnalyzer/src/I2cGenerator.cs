@@ -253,7 +253,7 @@ namespace Logic
 					int length = temp.Length;
 					i2cData = new int[length];
 					for (int i = 0; i < length; i++)
-						i2cData[i] = (int)temp[i];
+						i2cData[i] = temp[i];
 					break;
 			}
 
@@ -273,9 +273,9 @@ namespace Logic
 		public void GenerateSimulatedData(ref byte existingData)
 		{
 			// First, mask off the SDA and SCL bits of the simulation data.
-			existingData = (byte)((int)existingData & mask);
+			existingData = (byte)(existingData & mask);
 			// Then, add an I2C value to it.
-			existingData = (byte)((int)existingData | GenerateI2c());
+			existingData = (byte)(existingData | GenerateI2c());
 		}
 
 		#region I2C Functions
