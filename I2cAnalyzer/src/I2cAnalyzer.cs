@@ -768,11 +768,11 @@ namespace Logic
                 negative = true;
                 val = -val;
             }
-            int[] octal12 = new int[11];
+            int[] octalDigits = new int[11];
             int count;
             for (count = 0; count < 11; count++)
             {
-                octal12[count] = (val & 0x07); // & 00000111
+                octalDigits[count] = (val & 0x07); // & 00000111
                 val = val >> 3;
             }
             string str = "";
@@ -785,15 +785,15 @@ namespace Logic
             {
                 if (atLeastOne == false)
                 {
-                    if (octal12[count] != 0)
+                    if (octalDigits[count] != 0)
                     {
-                        str += octal12[count];
+                        str += octalDigits[count];
                         atLeastOne = true;
                     }
                 }
                 else
                 {
-                    str += octal12[count];
+                    str += octalDigits[count];
                 }
             }
 
@@ -888,7 +888,7 @@ namespace Logic
         /// </summary>
         private void RenderClockTickMarks(DrawingContext dc, int startingFrame, int endingFrame)
         {
-            List<int> clockEdgeSamples = new List<int>();
+            List<int> clockEdgePxs = new List<int>();
             for (int i = startingFrame; i <= endingFrame; i++)
             {
                 if (frameList[i].clockEdgeSamples == null)
@@ -896,10 +896,10 @@ namespace Logic
 
                 foreach (int sample in frameList[i].clockEdgeSamples)
                 {
-                    clockEdgeSamples.Add((int)info.GetPxFromSample(sample));
+                    clockEdgePxs.Add((int)info.GetPxFromSample(sample));
                 }
             }
-            int[] pxArray = clockEdgeSamples.ToArray();
+            int[] pxArray = clockEdgePxs.ToArray();
             int count = pxArray.Length;
 
             if (count == 0)
@@ -1230,7 +1230,7 @@ namespace Logic
 
             I2cState state = I2cState.Initial;
             Binary sda, scl;
-            int temp;
+            int sampleValue;
             List<int> clockEdgeSamples = new List<int>();
             I2cDirection direction = I2cDirection.Read;
             int byteValue = 0;
@@ -1242,14 +1242,14 @@ namespace Logic
             // and settings.scl. With sampleCount zero, no frames are produced.
             for (int i = 0; i < sampleCount; i++)
             {
-                temp = results.data[i];
+                sampleValue = results.data[i];
 
-                if ((temp & sdaMask) != 0)
+                if ((sampleValue & sdaMask) != 0)
                     sda = Binary.High;
                 else
                     sda = Binary.Low;
 
-                if ((temp & sclMask) != 0)
+                if ((sampleValue & sclMask) != 0)
                     scl = Binary.High;
                 else
                     scl = Binary.Low;

@@ -249,11 +249,11 @@ namespace Logic
 				case DisplayBase.ASCII:
 					// Each character's code becomes one payload value. Data sends only its low
 					// eight bits.
-					string temp = "Primum non nocere. ";
-					int length = temp.Length;
+					string asciiText = "Primum non nocere. ";
+					int length = asciiText.Length;
 					i2cData = new int[length];
 					for (int i = 0; i < length; i++)
-						i2cData[i] = temp[i];
+						i2cData[i] = asciiText[i];
 					break;
 			}
 
