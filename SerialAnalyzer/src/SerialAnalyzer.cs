@@ -48,7 +48,7 @@ namespace Logic
             {
                 // Seconds relative to the trigger. Sample 500000 of 1000000 in a 1 s capture with
                 // 0.2 s pre-trigger gives 0.3 s, and samples before the trigger come out negative.
-                time = ((double)frame.displayStartingSample / (double)results.TotalSamples * results.TotalTimeS) - results.PreTriggerTimeS;
+                time = ((double)frame.displayStartingSample / results.TotalSamples * results.TotalTimeS) - results.PreTriggerTimeS;
                 a = String.Format("\"{0:0.0000000}\"", time);
                 b = "," + GetFormattedValue(frame.serialData);
                 c = ",";
@@ -260,9 +260,9 @@ namespace Logic
             mask &= ~serialMask;
 
             // Idle gap between simulated frames is ten bit times, about 1.04 ms at 9600 baud.
-            intraByteWait = (double)10 / (double)settings.bitRate;
+            intraByteWait = (double)10 / settings.bitRate;
             // Two stop bits at 9600 baud last about 208 µs.
-            stopBitTime = (double)(settings.stopBits) / (double)settings.bitRate;
+            stopBitTime = settings.stopBits / settings.bitRate;
             currentWait = 0;
 
             // The test values suit the display base: 0 to 63 for octal, 0 to 99 for decimal, 0 to
@@ -292,7 +292,7 @@ namespace Logic
                     int length = ascii.Length;
                     serialData = new int[length];
                     for (int i = 0; i < length; i++)
-                        serialData[i] = (int)ascii[i];
+                        serialData[i] = ascii[i];
                     break;
 
             }//switch settings display type
@@ -620,8 +620,8 @@ namespace Logic
 
             }//for each sample
 
-            double shortestDurationS = (double)shortestDurationSamples / (double)results.SampleRateHz;
-            double estDataRate = (double)1 / shortestDurationS;
+            double shortestDurationS = (double)shortestDurationSamples / results.SampleRateHz;
+            double estDataRate = 1 / shortestDurationS;
             estDataRate = Math.Round(estDataRate);
             return (int)estDataRate;
 
@@ -653,8 +653,8 @@ namespace Logic
 
             List<int> dataValidSamples = new List<int>();
 
-            double sampleDuration = (double)1 / (double)results.SampleRateHz;
-            double shouldBeBitDuration = (double)1 / (double)settings.bitRate;
+            double sampleDuration = (double)1 / results.SampleRateHz;
+            double shouldBeBitDuration = (double)1 / settings.bitRate;
             double currentBitDuration = 0;
             double targetBitDuration = 0;
 
@@ -674,7 +674,7 @@ namespace Logic
                 // Progress is reported every 100000 samples as a fraction of the capture.
                 if (index % 100000 == 0)
                     if (OnAnalyzerProgress != null)
-                        OnAnalyzerProgress((double)index / (double)length);
+                        OnAnalyzerProgress((double)index / length);
 
                 Binary measuredParityBit, dataParityBit;
                 switch (state)
@@ -973,7 +973,7 @@ namespace Logic
                     textToUse = "0x" + String.Format("{0:x2}", value).ToUpper();
                     break;
                 case DisplayBase.ASCII:
-                    if (value < (char)128 && value > (char)31)
+                    if (value < 128 && value > 31)
                         textToUse = String.Format("'{0}'", (char)value);
                     else
                         textToUse = "[0x" + String.Format("{0:x2}", value) + "]";
@@ -1294,10 +1294,10 @@ namespace Logic
                     Point[] roundedRectangle = new Point[5];
                     double stdT = 3;
 
-                    roundedRectangle[0] = new Point((double)pxs[i] - stdT, graphMidY + 0.5);
-                    roundedRectangle[1] = new Point((double)pxs[i], graphMidY + (double)stdT + 0.5);
-                    roundedRectangle[2] = new Point((double)pxs[i] + stdT, graphMidY + 0.5);
-                    roundedRectangle[3] = new Point((double)pxs[i], graphMidY - (double)stdT + 0.5);
+                    roundedRectangle[0] = new Point(pxs[i] - stdT, graphMidY + 0.5);
+                    roundedRectangle[1] = new Point(pxs[i], graphMidY + stdT + 0.5);
+                    roundedRectangle[2] = new Point(pxs[i] + stdT, graphMidY + 0.5);
+                    roundedRectangle[3] = new Point(pxs[i], graphMidY - stdT + 0.5);
                     roundedRectangle[4] = roundedRectangle[0];
 
                     PathFigure ggp = new PathFigure();
@@ -1330,10 +1330,10 @@ namespace Logic
                     Point[] roundedRectangle = new Point[5];
                     double stdT = 3;
 
-                    roundedRectangle[0] = new Point((double)pxs[i] - stdT, graphMidY + stdT + 0.5);
-                    roundedRectangle[1] = new Point((double)pxs[i] + stdT, graphMidY + stdT + 0.5);
-                    roundedRectangle[2] = new Point((double)pxs[i] + stdT, graphMidY - stdT + 0.5);
-                    roundedRectangle[3] = new Point((double)pxs[i] - stdT, graphMidY - stdT + 0.5);
+                    roundedRectangle[0] = new Point(pxs[i] - stdT, graphMidY + stdT + 0.5);
+                    roundedRectangle[1] = new Point(pxs[i] + stdT, graphMidY + stdT + 0.5);
+                    roundedRectangle[2] = new Point(pxs[i] + stdT, graphMidY - stdT + 0.5);
+                    roundedRectangle[3] = new Point(pxs[i] - stdT, graphMidY - stdT + 0.5);
                     roundedRectangle[4] = roundedRectangle[0];
 
                     PathFigure ggp = new PathFigure();
