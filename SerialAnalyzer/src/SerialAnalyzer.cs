@@ -228,8 +228,7 @@ namespace Logic
         public int GetMinimumSimulationRate()
         {
             // At least eight samples per bit. 9600 baud asks for 76800 Hz.
-            int bitRate = settings.bitRate;
-            return bitRate * 8;
+            return settings.bitRate * 8;
         }
 
         /// <summary>
@@ -1005,8 +1004,7 @@ namespace Logic
                     return ft;
             }
 
-            FormattedText ft2 = new FormattedText(val, System.Globalization.CultureInfo.GetCultureInfo("en-us"), System.Windows.FlowDirection.LeftToRight, new Typeface("Segoe UI"), 12, Brushes.White);
-            return ft2;
+            return new FormattedText(val, System.Globalization.CultureInfo.GetCultureInfo("en-us"), System.Windows.FlowDirection.LeftToRight, new Typeface("Segoe UI"), 12, Brushes.White);
         }
         /// <summary>
         /// Eleven groups of 3 bits cover a 32-bit int. Leading zeros are dropped, so 64 gives "100"

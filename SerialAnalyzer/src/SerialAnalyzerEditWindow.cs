@@ -262,8 +262,6 @@ namespace Logic
 
         void UpdateComboBoxesFromSettings()
         {
-            bool inverted = true;
-
             // set serial
             {
                 serialComboBox.SelectedIndex = settings.serial;
@@ -360,7 +358,7 @@ namespace Logic
                 {
                     invertedSerialComboBox.SelectedIndex = 0;
                 }
-                else if( settings.inverted == inverted )
+                else if( settings.inverted == true )
                 {
                     invertedSerialComboBox.SelectedIndex = 1;
                 }
@@ -590,8 +588,7 @@ namespace Logic
         void InitGlass()
         {
             // When glass is unavailable, bg keeps its XAML visibility and glass is never enabled.
-            bool glassAvailible = GlassHelper.GlassAvailible();
-            if( glassAvailible == true )
+            if( GlassHelper.GlassAvailible() == true )
             {
                 if( useGlass == true )
                 {
