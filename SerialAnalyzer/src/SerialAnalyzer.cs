@@ -43,19 +43,19 @@ namespace Logic
             List<String> lines = new List<string>();
             lines.Add("Time [s],Serial Data,Parity Error,Framing Error" + Environment.NewLine);
             double time;
-            String a, b, c, d;
+            String timeText, dataText, parityText, framingText;
             foreach (SerialFrame frame in frameList )
             {
                 // Seconds relative to the trigger. Sample 500000 of 1000000 in a 1 s capture with
                 // 0.2 s pre-trigger gives 0.3 s, and samples before the trigger come out negative.
                 time = ((double)frame.displayStartingSample / results.TotalSamples * results.TotalTimeS) - results.PreTriggerTimeS;
-                a = String.Format("\"{0:0.0000000}\"", time);
-                b = "," + GetFormattedValue(frame.serialData);
-                c = ",";
-                if (frame.parityError) c = ",Parity Error";
-                d = ",";
-                if (frame.framingError) d = ",Framing Error";
-                lines.Add(a + b + c + d + Environment.NewLine);
+                timeText = String.Format("\"{0:0.0000000}\"", time);
+                dataText = "," + GetFormattedValue(frame.serialData);
+                parityText = ",";
+                if (frame.parityError) parityText = ",Parity Error";
+                framingText = ",";
+                if (frame.framingError) framingText = ",Framing Error";
+                lines.Add(timeText + dataText + parityText + framingText + Environment.NewLine);
             }
 
             return String.Join("", lines.ToArray());
@@ -886,13 +886,13 @@ namespace Logic
                 double radius = 6;
                 double top = -2.5;
 
-                double center = left + width / 2;
-                // center is really the bubble's left edge, placed so the bubble is centered on the
+                double bubbleLeft = left + width / 2;
+                // bubbleLeft is the bubble's left edge, placed so the bubble is centered on the
                 // frame. Truncating and adding 0.5 puts the stroke on pixel centers.
-                center -= bubbleWidth / 2;
-                center = (int)center + 0.5;
+                bubbleLeft -= bubbleWidth / 2;
+                bubbleLeft = (int)bubbleLeft + 0.5;
 
-                PolyBezierSegment roundedRectangle = GetRoundedRectangle(center, top, bubbleWidth, height, radius);
+                PolyBezierSegment roundedRectangle = GetRoundedRectangle(bubbleLeft, top, bubbleWidth, height, radius);
                 roundedRectangle.IsStroked = true;
 
                 var ggp = new PathFigure();
@@ -909,7 +909,7 @@ namespace Logic
 
                 // The tab fills the top half of the bubble, inset half a pixel so the gradient
                 // sits inside the outline.
-                PolyBezierSegment roundedTab = GetRoundedTab(center + 0.5, top + 0.5, bubbleWidth - 1, height / 2 - 0.5, radius - 0.5);
+                PolyBezierSegment roundedTab = GetRoundedTab(bubbleLeft + 0.5, top + 0.5, bubbleWidth - 1, height / 2 - 0.5, radius - 0.5);
                 roundedTab.IsStroked = false;
 
                 ggp = new PathFigure();
@@ -1187,21 +1187,21 @@ namespace Logic
                 bool[] renderParityPx = new bool[pLength];
 
                 bool precident = false;
-                bool temp = false;
+                bool newPrecident = false;
 
                 int i;
                 for (i = 0; i < dLength; i++)
                 {
                     // Interior points more than 15 px from both neighbours are shown. Once any is,
                     // the cutoff drops to 12 px for all points.
-                    renderDataPx[i] = ShouldWeRenderThisPixel(i, ref pxData, dLength, 15, 12, ref temp); //25 px wide thing, falls to 15
-                    if (temp != precident)
+                    renderDataPx[i] = ShouldWeRenderThisPixel(i, ref pxData, dLength, 15, 12, ref newPrecident); //25 px wide thing, falls to 15
+                    if (newPrecident != precident)
                     {
                         // The first time that happens, the scan restarts from 0 so earlier points
                         // get the lower cutoff. precident only ever turns true, so this restarts
                         // at most once.
                         i = -1;
-                        precident = temp;
+                        precident = newPrecident;
                     }
                 }
 
@@ -1289,18 +1289,18 @@ namespace Logic
             {
                 if (renderPxs[i])
                 {
-                    Point[] roundedRectangle = new Point[5];
+                    Point[] diamond = new Point[5];
                     double stdT = 3;
 
-                    roundedRectangle[0] = new Point(pxs[i] - stdT, graphMidY + 0.5);
-                    roundedRectangle[1] = new Point(pxs[i], graphMidY + stdT + 0.5);
-                    roundedRectangle[2] = new Point(pxs[i] + stdT, graphMidY + 0.5);
-                    roundedRectangle[3] = new Point(pxs[i], graphMidY - stdT + 0.5);
-                    roundedRectangle[4] = roundedRectangle[0];
+                    diamond[0] = new Point(pxs[i] - stdT, graphMidY + 0.5);
+                    diamond[1] = new Point(pxs[i], graphMidY + stdT + 0.5);
+                    diamond[2] = new Point(pxs[i] + stdT, graphMidY + 0.5);
+                    diamond[3] = new Point(pxs[i], graphMidY - stdT + 0.5);
+                    diamond[4] = diamond[0];
 
                     PathFigure ggp = new PathFigure();
-                    ggp.StartPoint = roundedRectangle[0];
-                    ggp.Segments.Add(new PolyLineSegment(roundedRectangle, false));
+                    ggp.StartPoint = diamond[0];
+                    ggp.Segments.Add(new PolyLineSegment(diamond, false));
                     allFigs.Add(ggp);
                 }
             }
@@ -1325,18 +1325,18 @@ namespace Logic
 
                 if (renderPxs[i])
                 {
-                    Point[] roundedRectangle = new Point[5];
+                    Point[] square = new Point[5];
                     double stdT = 3;
 
-                    roundedRectangle[0] = new Point(pxs[i] - stdT, graphMidY + stdT + 0.5);
-                    roundedRectangle[1] = new Point(pxs[i] + stdT, graphMidY + stdT + 0.5);
-                    roundedRectangle[2] = new Point(pxs[i] + stdT, graphMidY - stdT + 0.5);
-                    roundedRectangle[3] = new Point(pxs[i] - stdT, graphMidY - stdT + 0.5);
-                    roundedRectangle[4] = roundedRectangle[0];
+                    square[0] = new Point(pxs[i] - stdT, graphMidY + stdT + 0.5);
+                    square[1] = new Point(pxs[i] + stdT, graphMidY + stdT + 0.5);
+                    square[2] = new Point(pxs[i] + stdT, graphMidY - stdT + 0.5);
+                    square[3] = new Point(pxs[i] - stdT, graphMidY - stdT + 0.5);
+                    square[4] = square[0];
 
                     PathFigure ggp = new PathFigure();
-                    ggp.StartPoint = roundedRectangle[0];
-                    ggp.Segments.Add(new PolyLineSegment(roundedRectangle, false));
+                    ggp.StartPoint = square[0];
+                    ggp.Segments.Add(new PolyLineSegment(square, false));
                     allFigs.Add(ggp);
                 }
             }
@@ -1362,16 +1362,16 @@ namespace Logic
 
             for (i = 0; i < count; i++)
             {
-                double sampleAtEndOfThisFrame = frameList[i].displayEndingSample / info.SamplesPerS;
-                if (sampleAtEndOfThisFrame > info.GraphStartingTimeS)
+                double timeAtEndOfThisFrameS = frameList[i].displayEndingSample / info.SamplesPerS;
+                if (timeAtEndOfThisFrameS > info.GraphStartingTimeS)
                     break;
             }
 
             if (i == count)
                 return false;
 
-            double sampleAtTheStartOfThisFrame = frameList[i].displayStartingSample / info.SamplesPerS;
-            if (sampleAtTheStartOfThisFrame > info.GraphEndingTimeS)
+            double timeAtTheStartOfThisFrameS = frameList[i].displayStartingSample / info.SamplesPerS;
+            if (timeAtTheStartOfThisFrameS > info.GraphEndingTimeS)
                 return false;
 
             startingFrame = i;
@@ -1388,8 +1388,8 @@ namespace Logic
 
             for (i = startingFrame; i < count; i++)
             {
-                double sampleAtTheStartOfThisFrame = frameList[i].displayStartingSample / info.SamplesPerS;
-                if (sampleAtTheStartOfThisFrame > info.GraphEndingTimeS)
+                double timeAtTheStartOfThisFrameS = frameList[i].displayStartingSample / info.SamplesPerS;
+                if (timeAtTheStartOfThisFrameS > info.GraphEndingTimeS)
                     break;
             }
 
