@@ -166,12 +166,12 @@ namespace Logic
         {
             settings.serial = serialComboBox.SelectedIndex;
 
-            int temp;
-            // A failed parse leaves temp at 0, so settings.bitRate becomes 0 rather than keeping
+            int bitRate;
+            // A failed parse leaves bitRate at 0, so settings.bitRate becomes 0 rather than keeping
             // its old value. NumberStyles.Any with the invariant culture accepts group separators,
             // e.g. "9,600" gives 9600.
-            int.TryParse( bitRateTextBox.Text, NumberStyles.Any, CultureInfo.InvariantCulture, out temp );
-            settings.bitRate = temp;
+            int.TryParse( bitRateTextBox.Text, NumberStyles.Any, CultureInfo.InvariantCulture, out bitRate );
+            settings.bitRate = bitRate;
 
             // The check box is not three-state, so IsChecked is never null here.
             settings.useAutobaud = autobaudCheckBox.IsChecked.Value;
@@ -554,10 +554,10 @@ namespace Logic
 
         void SaveButton_Click( object sender, RoutedEventArgs e )
         {
-            int temp;
+            int bitRate;
             // A parse failure is reported before the range check, so the user sees the raw text
             // that could not be read.
-            if( int.TryParse( bitRateTextBox.Text, NumberStyles.Any, CultureInfo.InvariantCulture, out temp ) == false )
+            if( int.TryParse( bitRateTextBox.Text, NumberStyles.Any, CultureInfo.InvariantCulture, out bitRate ) == false )
             {
                 string str = "'" + bitRateTextBox.Text + "' does not appear to be a valid number.";
                 CustomMessageBox message = new CustomMessageBox( str, useGlass );
@@ -568,7 +568,7 @@ namespace Logic
 
             // Out-of-range rates return here with the dialog still open. The text box value is
             // checked even when AutoBaud is on.
-            if( temp < 1 || temp > 4000000 )
+            if( bitRate < 1 || bitRate > 4000000 )
             {
                 string str = "The bit rate must be between 1 and 3000000";
                 CustomMessageBox message = new CustomMessageBox( str, useGlass );
