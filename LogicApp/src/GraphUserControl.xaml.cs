@@ -179,8 +179,8 @@ namespace Logic
 
             renderer.OnRenderComplete += new DataRenderer.OnRenderCompleteDelegate(renderer_OnRenderComplete);
             renderer.OnProgress += new DataRenderer.OnProgressDelegate(renderer_OnProgress);
-            metaDataUserControl.t1Button.Click += new RoutedEventHandler(t0Button_Click);
-            metaDataUserControl.t2Button.Click += new RoutedEventHandler(t1Button_Click);
+            metaDataUserControl.t1Button.Click += new RoutedEventHandler(t1Button_Click);
+            metaDataUserControl.t2Button.Click += new RoutedEventHandler(t2Button_Click);
 
             metaDataUserControl.settingsButton.Click += new RoutedEventHandler(settingsButton_Click);
             metaDataUserControl.settingsButton.ContextMenuOpening += new ContextMenuEventHandler(settingsButton_ContextMenuOpening);
@@ -450,7 +450,7 @@ namespace Logic
             Update();
         }
 
-        private void t1Button_Click(object sender, RoutedEventArgs e)
+        private void t2Button_Click(object sender, RoutedEventArgs e)
         {
             if (acquisitionResults == null || !renderer.IsReady)
                 return;
@@ -459,7 +459,7 @@ namespace Logic
             t2TimeMarker.IsHitTestVisible = false;
             ClearMetaData();
         }
-        private void t0Button_Click(object sender, RoutedEventArgs e)
+        private void t1Button_Click(object sender, RoutedEventArgs e)
         {
             if (acquisitionResults == null || !renderer.IsReady)
                 return;
@@ -1330,8 +1330,8 @@ namespace Logic
             t1TimeMarker.displayText.Text = "T1";
             t2TimeMarker.displayText.Text = "T2";
 
-            t1TimeMarker.OnClicked += new TimeMarkerUserControl.OnClickedDelegate(t0TimeMarker_OnClicked);
-            t2TimeMarker.OnClicked += new TimeMarkerUserControl.OnClickedDelegate(t1TimeMarker_OnClicked);
+            t1TimeMarker.OnClicked += new TimeMarkerUserControl.OnClickedDelegate(t1TimeMarker_OnClicked);
+            t2TimeMarker.OnClicked += new TimeMarkerUserControl.OnClickedDelegate(t2TimeMarker_OnClicked);
 
             t1TimeMarker.line.IsHitTestVisible = false;
             t2TimeMarker.line.IsHitTestVisible = false;
@@ -1350,7 +1350,7 @@ namespace Logic
             t2 = double.NaN;
         }
 
-        void t1TimeMarker_OnClicked()
+        void t2TimeMarker_OnClicked()
         {
             if (interfaceMode == InterfaceMode.Normal)
             {
@@ -1360,7 +1360,7 @@ namespace Logic
                 ClearMetaData();
             }
         }
-        void t0TimeMarker_OnClicked()
+        void t1TimeMarker_OnClicked()
         {
             if (interfaceMode == InterfaceMode.Normal)
             {
