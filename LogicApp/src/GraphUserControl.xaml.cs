@@ -206,8 +206,7 @@ namespace Logic
 
             if (enableAutoUpdate)
             {
-                double fps = timingAndMouseInfo.Fps;
-                if (fps > 30)
+                if (timingAndMouseInfo.Fps > 30)
                     AutoUpdate();
                 else
                     enableAutoUpdate = false;
@@ -591,8 +590,7 @@ namespace Logic
             s += acquisitionResults.PreTriggerTimeS;
             if (s < 0)
                 s = 0;
-            double pan = GetPanFromGraphStartingTimeS(s);
-            return pan;
+            return GetPanFromGraphStartingTimeS(s);
         }
 
 
@@ -781,8 +779,7 @@ namespace Logic
                 if (i < needed)
                 {
                     timingMarkUserControls[i].Visibility = System.Windows.Visibility.Visible;
-                    Thickness thickness = new Thickness(timingMarks[i].PixelX - timingMarkUserControls[i].Width / 2.0, 0, 0, 1);
-                    timingMarkUserControls[i].Margin = thickness;
+                    timingMarkUserControls[i].Margin = new Thickness(timingMarks[i].PixelX - timingMarkUserControls[i].Width / 2.0, 0, 0, 1);
                     timingMarkUserControls[i].time.Text = timingMarks[i].DisplayTime;
                     timingMarkUserControls[i].subTime.Text = timingMarks[i].DisplaySubTime;
                 }
@@ -962,7 +959,7 @@ namespace Logic
         /// </summary>
         string GetDisplayByte(byte dat)
         {
-            return "b" + GetBinaryString(dat) + " ( 0x" + string.Format("{0:x2}", (int)dat) + ", " + dat + " )";
+            return "b" + GetBinaryString(dat) + " ( 0x" + string.Format("{0:x2}", dat) + ", " + dat + " )";
         }
         /// <summary>
         /// Most significant bit first; 0xA5 gives "10100101".
