@@ -54,8 +54,7 @@ namespace Logic
                 return;
             if (!mouseDown)
                 return;
-            Point mousePoint = Mouse.GetPosition(this);
-            endingPoint = mousePoint;
+            endingPoint = Mouse.GetPosition(this);
             Update();
         }
 
@@ -66,8 +65,7 @@ namespace Logic
             if (!mouseDown)
                 return;
             mouseDown = false;
-            Point mousePoint = Mouse.GetPosition(this);
-            endingPoint = mousePoint;
+            endingPoint = Mouse.GetPosition(this);
             Update();
             complete = true;
             // Convert to screen pixels only after Update() has drawn with local coordinates; the
@@ -85,8 +83,7 @@ namespace Logic
             if (complete)
                 return;
             mouseDown = true;
-            Point mousePoint = Mouse.GetPosition(this);
-            startingPoint = mousePoint;
+            startingPoint = Mouse.GetPosition(this);
         }
 
         /// <summary>
