@@ -66,11 +66,11 @@ namespace Logic
             if (delay == 0)
                 return;
             
-            double mouseSpeed = mouseX - lastMousePosition;
+            double mouseDistance = mouseX - lastMousePosition;
 
             frameDelays.Enqueue(delay);
             // Pointer speed in horizontal units per second; moving 10 in 0.02 s gives 500.
-            mouseSpeeds.Enqueue(mouseSpeed / delay);
+            mouseSpeeds.Enqueue(mouseDistance / delay);
 
             frameDelays.Dequeue();
             mouseSpeeds.Dequeue();
@@ -83,11 +83,11 @@ namespace Logic
         {
             get
             {
-                double[] fdl = frameDelays.ToArray();
+                double[] delays = frameDelays.ToArray();
 
                 double total = 0;
                 for (int i = 0; i < queueSize; i++)
-                    total += fdl[i];
+                    total += delays[i];
 
                 return 1.0 / (total / queueSize);
             }
@@ -97,11 +97,11 @@ namespace Logic
         {
             get
             {
-                double[] mdl = mouseSpeeds.ToArray();
+                double[] speeds = mouseSpeeds.ToArray();
 
                 double total = 0;
                 for (int i = 0; i < queueSize; i++)
-                    total += mdl[i];
+                    total += speeds[i];
 
                 return total / queueSize;
             }
