@@ -35,9 +35,9 @@ namespace Logic
         /// </summary>
         public bool DifferencesExist()
         {
-            int numDifferences = signalsToChange.Length;
+            int numSignals = signalsToChange.Length;
             bool differencesExist = false;
-            for (int i = 0; i < numDifferences; i++)
+            for (int i = 0; i < numSignals; i++)
             {
                 if (session.logicSettings.signalNames[signalsToChange[i]] != suggestedSignalNames[i])
                 {
@@ -50,13 +50,13 @@ namespace Logic
 
         void SuggestSignalNames_SourceInitialized(object sender, EventArgs e)
         {
-            int numDifferences = signalsToChange.Length;
+            int numSignals = signalsToChange.Length;
 
             // Rows are built here rather than in the constructor so glass can be applied once the
             // window handle exists.
             InitGlass();
 
-            for (int i = 0; i < numDifferences; i++)
+            for (int i = 0; i < numSignals; i++)
             {
                 stackPanel.Children.Add(new EditSignalNameUserControl(
                     signalLabels[i],
@@ -67,8 +67,8 @@ namespace Logic
 
         private void okButton_Click(object sender, RoutedEventArgs e)
         {
-            int numDifferences = signalsToChange.Length;
-            for (int i = 0; i < numDifferences; i++)
+            int numSignals = signalsToChange.Length;
+            for (int i = 0; i < numSignals; i++)
             {
                 // Relies on stackPanel holding exactly the rows added at SourceInitialized, in the
                 // same order as signalsToChange.
