@@ -658,10 +658,10 @@ namespace Logic
                 // The deceleration is applied to the magnitude, so the sign is stripped here and
                 // restored afterwards. Without this, a negative speed would grow instead of
                 // slowing.
-                bool mouseMovingUp = false;
+                bool mouseMovingLeft = false;
                 if (mouseSpeedPxPerS < 0)
                 {
-                    mouseMovingUp = true;
+                    mouseMovingLeft = true;
                     mouseSpeedPxPerS = -mouseSpeedPxPerS;
                 }
                 mouseSpeedPxPerS -= mouseDecelerationPxPerSPerS * timeSinceLastAutoUpdateS;
@@ -671,7 +671,7 @@ namespace Logic
                     enableAutoUpdate = false;
                     return;
                 }
-                if (mouseMovingUp)
+                if (mouseMovingLeft)
                     mouseSpeedPxPerS = -mouseSpeedPxPerS;
                 double diff = mouseSpeedPxPerS * timeSinceLastAutoUpdateS;
                 // The pixel step is turned into seconds by the whole capture's width in pixels at
