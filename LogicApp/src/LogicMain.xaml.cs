@@ -645,7 +645,7 @@ namespace Logic
                         int minSampleRate = analyzerManager.MinSampleRate;
                         if (session.logicSettings.SampleRateHz < minSampleRate)
                         {
-                            //we're going to have to increase the sample rate so the analyzerManager is properly simulated.
+                            //we're going to have to increase the sample rate so the analyzers are properly simulated.
                             //this might fail if we don't support the necessary sample rate...
                             int[] sampleRates = GetAvalibleSampleRates();
                             Array.Reverse(sampleRates);
@@ -686,7 +686,7 @@ namespace Logic
                 }
                 else
                 {
-                    //evaluate our first analyzerManager...
+                    //evaluate our first analyzer...
                     progressCancelButton.IsEnabled = false;
                     graphUserControl_OnRenderComplete();
                 }
